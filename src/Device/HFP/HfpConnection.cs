@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Addin.Bluetooth.Device.HFP.Commands;
+using Addin.Bluetooth.Device.HFP.EventArgs;
+using InTheHand.Net.Bluetooth;
+using InTheHand.Net.Sockets;
+using Nito.AsyncEx;
+
+namespace Addin.Bluetooth.Device.HFP
+{
+    public class HfpConnection : IDisposable
+    {
+        // Hands-free features: three-way calling, caller id, enhanced call status.
+        private const int SupportedFeatures = 0x26;
+
+        private readonly BluetoothClient _client;
+        private readonly Stream _stream;
+        private readonly AsyncProducerConsumerQueue<string> _lines = new AsyncProducerConsumerQueue<string>();
+
+        private HfpConnection(BluetoothClient client)
+        {
+            _client = client;
+            _stream = client.GetStream();
+        }
+
+        public event EventHandler<DataEventArgs> Sent;
+        public event EventHandler<DataEventArgs> Received;
+
+        public static HfpConnection CreateByDeviceName(string deviceName)
+        {
+            return new HfpConnection(ConnectByDeviceName(deviceName, BluetoothService.HandsfreeAudioGateway));
+        }
+
+        internal static BluetoothClient ConnectByDeviceName(string deviceName, Guid service)
+        {
+            var client = new BluetoothClient();
+            var device = client.DiscoverDevices().FirstOrDefault(d => d.DeviceName == deviceName)
+                ?? throw new IOException($"Bluetooth device '{deviceName}' was not found");
+            client.Connect(device.DeviceAddress, service);
+            return client;
+        }
+
+        public async Task EstablishAsync()
+        {
+            _ = ReadAsync();
+            await SendAsync("AT+BRSF=" + SupportedFeatures);
+            await SendAsync("AT+CIND=?");
+            await SendAsync("AT+CIND?");
+            await SendAsync("AT+CMER=3,0,0,1");
+        }
+
+        public Task DialAsync(string number) => SendAsync($"ATD{number};");
+
+        public async Task<ClccCommand> GetCurrentCallsAsync() => new ClccCommand(await SendAsync("AT+CLCC"));
+
+        public Task AnswerAsync() => SendAsync("ATA");
+
+        public Task HangUpAsync() => SendAsync("AT+CHUP");
+
+        public Task HoldAsync() => SendAsync("AT+CHLD=2");
+
+        public Task UnholdAsync() => SendAsync("AT+CHLD=2");
+
+        public Task SendDtmf(string symbol) => SendAsync("AT+VTS=" + symbol);
+
+        private async Task<List<string>> SendAsync(string command)
+        {
+            var data = Encoding.ASCII.GetBytes(command + "\r");
+            Sent?.Invoke(this, new DataEventArgs(data, Encoding.ASCII));
+            await _stream.WriteAsync(data, 0, data.Length);
+
+            // Only the lines of this command's own result are kept, so RING, +CIEV, +CLIP and other
+            // unsolicited lines are skipped.
+            var prefix = command.StartsWith("AT+") ? command.Substring(2).Split('=', '?')[0] + ":" : null;
+            var lines = new List<string>();
+            using (var timeout = new CancellationTokenSource(5000))
+            {
+                while (true)
+                {
+                    string line;
+                    try
+                    {
+                        line = await _lines.DequeueAsync(timeout.Token);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        throw new TimeoutException($"The phone did not answer {command}");
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        throw new IOException("The link to the phone is closed");
+                    }
+
+                    if (line == "OK") return lines;
+                    if (line == "ERROR" || line.StartsWith("+CME ERROR"))
+                        throw new InvalidOperationException($"The phone refused {command}: {line}");
+                    if (line.StartsWith(prefix ?? "\r")) lines.Add(line);
+                }
+            }
+        }
+
+        private async Task ReadAsync()
+        {
+            var buffer = new byte[1024];
+            var rest = string.Empty;
+            try
+            {
+                for (int count; (count = await _stream.ReadAsync(buffer, 0, buffer.Length)) > 0;)
+                {
+                    Received?.Invoke(this, new DataEventArgs(buffer.Take(count).ToArray(), Encoding.ASCII));
+                    var lines = (rest + Encoding.ASCII.GetString(buffer, 0, count)).Split('\r', '\n');
+                    rest = lines.Last();
+                    foreach (var line in lines.Take(lines.Length - 1).Where(l => l.Length > 0))
+                        await _lines.EnqueueAsync(line);
+                }
+            }
+            finally
+            {
+                _lines.CompleteAdding();
+            }
+        }
+
+        public void Dispose() => _client.Dispose();
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.RegularExpressions;
+using Thought.vCards;
+using UC.Common.Logging;
+
+namespace Addin.Bluetooth.Device.Utilities
+{
+    public class vCardParser
+    {
+        private readonly string _data;
+
+        public vCardParser(string data)
+        {
+            _data = data;
+        }
+
+        public IEnumerable<Tuple<string, vCard>> GetVCards()
+        {
+            foreach (Match match in Regex.Matches(_data, "BEGIN:VCARD.*?END:VCARD", RegexOptions.Singleline | RegexOptions.IgnoreCase))
+            {
+                vCard card = null;
+                try
+                {
+                    card = new vCard(new StringReader(match.Value));
+                }
+                catch (FormatException ex)
+                {
+                    Logger.Exception(ex);
+                }
+
+                yield return Tuple.Create(match.Value, card);
+            }
+        }
+    }
+}

@@ -1,0 +1,161 @@
+// Stand-in for a real phone (a device, not rebuilt): it answers the add-in's Hands-Free AT commands and
+// PBAP OBEX requests, keeps its own call list, and can be taken out of range and back.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using InTheHand.Net;
+using InTheHand.Net.Bluetooth;
+
+namespace Stubs.Radio
+{
+    public class SimulatedPhone
+    {
+        private static readonly List<SimulatedPhone> Phones = new List<SimulatedPhone>();
+
+        private readonly byte[] _ownerCard;
+        private readonly List<TcpClient> _links = new List<TcpClient>();
+        private readonly List<PhoneCall> _calls = new List<PhoneCall>();
+        private readonly StringBuilder _tones = new StringBuilder();
+        private int _nextIndex = 1;
+        private volatile bool _inRange = true;
+
+        public SimulatedPhone(string name, string ownerCard)
+        {
+            Name = name;
+            _ownerCard = Encoding.UTF8.GetBytes(ownerCard);
+            lock (Phones) Phones.Add(this);
+        }
+
+        public string Name { get; }
+        public BluetoothAddress Address { get; } = new BluetoothAddress();
+
+        public string Tones
+        {
+            get { lock (_calls) return _tones.ToString(); }
+        }
+
+        internal static SimulatedPhone[] InRange()
+        {
+            lock (Phones) return Phones.Where(p => p._inRange).ToArray();
+        }
+
+        public void Ring(string number, string name = null)
+        {
+            lock (_calls) _calls.Add(new PhoneCall { Index = _nextIndex++, Status = 4, Number = number, Name = name });
+        }
+
+        public void Away()
+        {
+            _inRange = false;
+            lock (_links) _links.ForEach(l => l.Close());
+        }
+
+        public void Back() => _inRange = true;
+
+        internal void Accept(TcpClient link, Guid service)
+        {
+            lock (_links) _links.Add(link);
+            var stream = link.GetStream();
+            Task.Run(() => service == BluetoothService.HandsfreeAudioGateway ? ServeHandsfree(stream) : ServePhonebook(stream));
+        }
+
+        private Task ServeHandsfree(NetworkStream stream)
+        {
+            var reader = new StreamReader(stream, Encoding.ASCII);
+            var command = new StringBuilder();
+            for (var c = reader.Read(); c >= 0; c = reader.Read())
+            {
+                if (c != '\r')
+                {
+                    command.Append((char)c);
+                    continue;
+                }
+
+                var reply = Encoding.ASCII.GetBytes(string.Concat(Answer(command.ToString().Trim()).Select(l => "\r\n" + l + "\r\n")));
+                command.Clear();
+                stream.Write(reply, 0, reply.Length);
+            }
+
+            return Task.CompletedTask;
+        }
+
+        private List<string> Answer(string command)
+        {
+            lock (_calls)
+            {
+                var active = _calls.FirstOrDefault(c => c.Status == 0);
+                var incoming = _calls.FirstOrDefault(c => c.Status == 4);
+                var lines = new List<string> { incoming != null ? "RING" : "" };
+                var ok = true;
+                if (command.StartsWith("AT+BRSF="))
+                    lines.Add("+BRSF: 871");
+                else if (command == "AT+CIND=?")
+                    lines.Add("+CIND: (\"call\",(0,1)),(\"callsetup\",(0-3))");
+                else if (command == "AT+CIND?")
+                    lines.Add($"+CIND: {(active != null ? 1 : 0)},{(incoming != null ? 1 : 0)}");
+                else if (command == "AT+CLCC")
+                    lines.AddRange(_calls.Select(c => $"+CLCC: {c.Index},{(c.Outgoing ? 0 : 1)},{c.Status},0,0,\"{c.Number}\",129" + (c.Name == null ? "" : $",\"{c.Name}\"")));
+                else if (command.StartsWith("ATD") && command.EndsWith(";"))
+                    _calls.Add(new PhoneCall { Index = _nextIndex++, Outgoing = true, Number = command.Substring(3, command.Length - 4) });
+                else if (command == "ATA" && incoming != null)
+                    incoming.Status = 0;
+                else if (command == "AT+CHUP" && _calls.Count > 0)
+                    _calls.Remove(_calls.FirstOrDefault(c => c.Status != 1) ?? _calls[0]);
+                else if (command == "AT+CHLD=2")
+                    _calls.Where(c => c.Status <= 1).ToList().ForEach(c => c.Status = 1 - c.Status);
+                else if (command.StartsWith("AT+VTS=") && active != null)
+                    _tones.Append(command.Substring(7));
+                else
+                    ok = command == "AT+CMER=3,0,0,1";
+                lines.Add(ok ? "OK" : "ERROR");
+                return lines;
+            }
+        }
+
+        private Task ServePhonebook(NetworkStream stream)
+        {
+            var reader = new BinaryReader(stream);
+            var body = new byte[0];
+            while (true)
+            {
+                var opcode = reader.ReadByte();
+                var packet = reader.ReadBytes((reader.ReadByte() << 8 | reader.ReadByte()) - 3);
+                var reply = Frame(0xA0, opcode == 0x80 ? new byte[] { 0x10, 0, 0x10, 0, 0xCB, 0, 0, 0, 1 } : new byte[0]);
+                if (opcode == 0x83)
+                {
+                    // The owner card goes out in parts of 64 bytes.
+                    for (var i = 0; i < packet.Length; i += packet[i] >= 0xC0 ? 5 : packet[i] >= 0x80 ? 2 : packet[i + 1] << 8 | packet[i + 2])
+                    {
+                        if (packet[i] == 0x01)
+                        {
+                            var name = Encoding.BigEndianUnicode.GetString(packet, i + 3, (packet[i + 1] << 8 | packet[i + 2]) - 5);
+                            body = name == "telecom/pb/0.vcf" ? _ownerCard : new byte[0];
+                        }
+                    }
+
+                    var part = body.Take(64).ToArray();
+                    body = body.Skip(64).ToArray();
+                    reply = part.Length == 0 ? Frame(0xC4, part) : Frame(body.Length > 0 ? 0x90 : 0xA0, Frame(body.Length > 0 ? 0x48 : 0x49, part));
+                }
+
+                stream.Write(reply, 0, reply.Length);
+            }
+        }
+
+        private static byte[] Frame(int code, byte[] data)
+        {
+            return new[] { (byte)code, (byte)((data.Length + 3) >> 8), (byte)(data.Length + 3) }.Concat(data).ToArray();
+        }
+
+        private class PhoneCall
+        {
+            public int Index, Status;
+            public bool Outgoing;
+            public string Number, Name;
+        }
+    }
+}
