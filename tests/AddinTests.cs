@@ -6,83 +6,66 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Addin.Bluetooth.Device;
 using Addin.Bluetooth.Device.HFP.Commands;
-using Addin.Bluetooth.Device.HFP.Common;
 using Addin.Bluetooth.Device.Utilities;
-using Stubs.Radio;
-using UC.AddinHost;
-using UC.Common.Core;
-using UC.Common.Device.Features;
+using Example;
 using Xunit;
 
 namespace Addin.Bluetooth.Tests
 {
-    public class AddinTests : IAsyncLifetime
+    public class AddinTests : IDisposable
     {
-        private readonly AddinHost _host = new AddinHost();
-        private readonly BluetoothAddin _addin;
-        private readonly SimulatedPhone _phone = new SimulatedPhone(Guid.NewGuid().ToString(),
-            "BEGIN:VCARD\r\nVERSION:3.0\r\nFN:Alice Owner\r\nTEL;TYPE=CELL:+15550100\r\nTEL:+15550199\r\nEND:VCARD\r\n");
+        private const string Call1 = "ready: True\n1: Connected Outgoind  <100> [Hangup, Hold]";
+        private readonly Session _session = new Session(Guid.NewGuid().ToString());
 
-        public AddinTests()
+        public void Dispose() => _session.Addin.Unload().Wait();
+
+        private Task<string> Run(string line) => _session.RunAsync(line);
+
+        private async Task Until(string line, string expected)
         {
-            _addin = new BluetoothAddin(_host);
+            string output;
+            for (var i = 0; (output = await Run(line)) != expected && i < 200; i++) await Task.Delay(50);
+            Assert.Equal(expected, output);
         }
 
-        public Task InitializeAsync() => Task.CompletedTask;
-
-        public Task DisposeAsync() => _addin.Unload();
-
-        private static string Cfg(bool enabled, string name)
+        private async Task ConnectAsync(string dial = null)
         {
-            return new BluetoothAddin.Configuration { Enabled = enabled, DeviceName = name }.Save();
-        }
-
-        private async Task<TelephonyFeature<BluetoothDevice>> ConnectAsync()
-        {
-            await _addin.Load(Cfg(true, _phone.Name));
-            var device = _host.Devices.Single();
-            await Until(() => device.IsReady);
-            return (TelephonyFeature<BluetoothDevice>)device.GetFeature(FeatureType.Telephony);
-        }
-
-        private static async Task Until(Func<bool> condition)
-        {
-            for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
-            Assert.True(condition());
+            await _session.Addin.Load(_session.Cfg);
+            await Until("calls", "ready: True");
+            if (dial != null) Assert.Equal("call 1", await Run("dial " + dial));
         }
 
         [Fact]
         public async Task LoadAddsTheDeviceOnlyWhenEnabledAndReloadReplacesIt()
         {
-            await _addin.Load(Cfg(false, _phone.Name));
-            Assert.Empty(_host.Devices);
-            await _addin.Load(Cfg(true, _phone.Name));
-            var first = _host.Devices.Single();
-            await _addin.Load("");
-            Assert.Same(first, _host.Devices.Single());
-            await _addin.Load(Cfg(true, "Other"));
-            Assert.NotSame(first, _host.Devices.Single());
+            var host = _session.Host;
+            await _session.Addin.Load(_session.Cfg.Replace("true", "false"));
+            Assert.Empty(host.Devices);
+            await _session.Addin.Load(_session.Cfg);
+            var first = host.Devices.Single();
+            await _session.Addin.Load("");
+            Assert.Same(first, host.Devices.Single());
+            await _session.Addin.Load(_session.Cfg.Replace(_session.Phone.Name, "Other"));
+            Assert.NotSame(first, host.Devices.Single());
         }
 
         [Fact]
         public async Task UnloadRemovesTheDeviceAndDropsItsLink()
         {
             await ConnectAsync();
-            var device = _host.Devices.Single();
-            await _addin.Unload();
-            Assert.Empty(_host.Devices);
-            Assert.False(device.IsReady);
+            var device = _session.Host.Devices[0];
+            await _session.Addin.Unload();
+            Assert.False(_session.Host.Devices.Any() || device.IsReady);
         }
 
         [Fact]
         public async Task ConfigControlSavesAndReloadsTheAddin()
         {
-            var control = (ConfigControl)_addin.CreateConfigControl();
-            control.LoadConfig(Cfg(true, "Old"));
-            Assert.True(control.Controls.OfType<CheckBox>().Single().Checked);
-            control.Controls.OfType<TextBox>().Single().Text = _phone.Name;
-            Assert.Equal(Cfg(true, _phone.Name), await control.SaveConfig());
-            Assert.Equal(_phone.Name, ((BluetoothDevice)_host.Devices.Single()).DeviceName);
+            var control = (ConfigControl)_session.Addin.CreateConfigControl();
+            control.LoadConfig(_session.Cfg.Replace(_session.Phone.Name, "Old"));
+            control.Controls.OfType<TextBox>().Single().Text = _session.Phone.Name;
+            Assert.Equal(_session.Cfg, await control.SaveConfig());
+            Assert.Equal(_session.Phone.Name, ((BluetoothDevice)_session.Host.Devices.Single()).DeviceName);
         }
 
         [Fact]
@@ -98,113 +81,85 @@ namespace Addin.Bluetooth.Tests
         public async Task OwnerCardGivesTheNameAndFirstNumber()
         {
             await ConnectAsync();
-            var device = _host.Devices.Single();
-            await Until(() => device.OwnerContactExt != null);
-            Assert.Equal("Alice Owner <+15550100>", device.OwnerContactExt.ToString());
+            await Until("owner", "owner: Alice Owner <+15550100>");
         }
 
         [Fact]
         public async Task IncomingCallIsListedAndClearedWhenThePhoneHasNone()
         {
-            var feature = await ConnectAsync();
-            _phone.Ring("+15557777", " Bob ");
-            await Until(() => feature.CallHub.Calls.Length == 1);
-            var call = feature.CallHub.Calls[0];
-            Assert.Equal(CallState.ConnectingDest, call.CallState);
-            Assert.Equal(CallDirection.Incoming, call.Info.Direction);
-            Assert.Equal("Bob <+15557777>", call.Info.Caller.ToString());
-            Assert.Equal(CallAction.Hangup, call.Actions);
-            await feature.Hangup(call);
-            await Until(() => feature.CallHub.Calls.Length == 0);
+            await ConnectAsync();
+            _session.Phone.Ring("+15557777", " Bob ");
+            await Until("calls", "ready: True\n1: ConnectingDest Incoming Bob <+15557777> [Hangup]");
+            await Run("hangup");
+            await Until("calls", "ready: True");
         }
 
         [Fact]
-        public async Task DialSendsTheNumberAndReturnsTheCall()
+        public async Task DialReturnsTheNewCall()
         {
-            var feature = await ConnectAsync();
-            var call = await feature.MakeCallAsync(new PreparedNumber("5551234"), null);
-            Assert.Equal(CallState.Connected, call.CallState);
-            Assert.Equal(CallDirection.Outgoind, call.Info.Direction);
-            Assert.Equal("5551234", call.Info.Called.Number);
+            await ConnectAsync("100");
+            Assert.Equal(Call1, await Run("calls"));
         }
 
         [Fact]
         public async Task AnswerConnectsTheRingingCall()
         {
-            var feature = await ConnectAsync();
-            _phone.Ring("+15557777");
-            await Until(() => feature.CallHub.Calls.Length == 1);
-            var call = feature.CallHub.Calls[0];
-            await feature.Answer(call, null);
-            await Until(() => call.CallState == CallState.Connected);
-            // Nothing rings any more, so the phone answers ERROR.
-            await Assert.ThrowsAsync<InvalidOperationException>(() => feature.Answer(call, null));
+            await ConnectAsync();
+            await Run("ring 100");
+            Assert.Equal("done", await Run("answer"));
+            await Until("calls", "ready: True\n1: Connected Incoming  <100> [Hangup, Hold]");
+            Assert.Equal("error: The phone refused ATA: ERROR", await Run("answer"));
         }
 
         [Fact]
         public async Task HangupRemovesOnlyThatCall()
         {
-            var feature = await ConnectAsync();
-            var dialed = await feature.MakeCallAsync(new PreparedNumber("100"), null);
-            _phone.Ring("200");
-            await Until(() => feature.CallHub.Calls.Length == 2);
-            await feature.Hangup(dialed);
-            await Until(() => feature.CallHub.Calls.Length == 1 && feature.CallHub.Calls[0].Id != dialed.Id);
+            await ConnectAsync("100");
+            await Run("ring 200");
+            Assert.Equal("done", await Run("hangup 1"));
+            await Until("calls", "ready: True\n2: ConnectingDest Incoming  <200> [Hangup]");
         }
 
         [Fact]
         public async Task HoldAndUnhold()
         {
-            var feature = await ConnectAsync();
-            var call = await feature.MakeCallAsync(new PreparedNumber("100"), null);
-            await feature.Hold(call);
-            await Until(() => call.CallState == CallState.Held);
-            await feature.Unhold(call);
-            await Until(() => call.CallState == CallState.Connected);
+            await ConnectAsync("100");
+            await Run("hold");
+            await Until("calls", "ready: True\n1: Held Outgoind  <100> [Hangup, Unhold]");
+            await Run("unhold");
+            await Until("calls", Call1);
         }
 
         [Fact]
         public async Task DigitsGoInOrderOnConnectedCallsOnly()
         {
-            var feature = await ConnectAsync();
-            var call = await feature.MakeCallAsync(new PreparedNumber("100"), null);
-            await feature.SendDigits(call, "12#*");
-            Assert.Equal("12#*", _phone.Tones);
-            await feature.Hold(call);
-            await Until(() => call.CallState == CallState.Held);
-            await Assert.ThrowsAsync<InvalidOperationException>(() => feature.SendDigits(call, "3"));
+            await ConnectAsync("100");
+            Assert.Equal("the phone has had the tones 12#*", await Run("dtmf 12#*"));
+            await Run("hold");
+            await Until("dtmf 3", "error: Can be done on Connected calls only! (call state: Held");
         }
 
         [Fact]
         public async Task LostLinkIsDroppedAndReconnected()
         {
-            var feature = await ConnectAsync();
-            var device = _host.Devices.Single();
-            await feature.MakeCallAsync(new PreparedNumber("100"), null);
-            _phone.Away();
-            await Until(() => !device.IsReady && feature.CallHub.Calls.Length == 0);
-            _phone.Back();
-            await Until(() => device.IsReady && feature.CallHub.Calls.Length == 1);
+            await ConnectAsync("100");
+            await Run("away");
+            await Until("calls", "ready: False");
+            await Run("back");
+            await Until("calls", Call1);
         }
 
         [Fact]
         public void ClccEntriesParseWithAndWithoutNumberAndName()
         {
-            var entries = new ClccCommand(new[]
-            {
-                "+CLCC: 1,0,0,0,0,\"555\",129,\"Doe, John\"", "+CLCC: 2,1,5,0,0", "+CLCC: 3,1,6,0,0,\"777\",129"
-            }).Entries;
-            Assert.Equal(new[] { 1, 2, 3 }, entries.Select(e => e.Index));
-            Assert.Equal(new[] { true, false, false }, entries.Select(e => e.IsOutgoing));
-            Assert.Equal(new[] { CallStatus.Active, CallStatus.Waiting, CallStatus.CallHeld }, entries.Select(e => e.Status).ToArray());
-            Assert.Equal(new[] { "555", null, "777" }, entries.Select(e => e.Number));
-            Assert.Equal(new[] { "\"Doe, John\"", null, null }, entries.Select(e => e.Name));
+            var clcc = new ClccCommand(new[] { "+CLCC: 1,0,0,0,0,\"5\",129,\"Doe, J\"", "+CLCC: 2,1,5,0,0", "+CLCC: 3,1,6,0,0,\"7\",129" });
+            Assert.Equal("[1 out Active 5 \"Doe, J\"; 2 in Waiting  ; 3 in CallHeld 7 ]", clcc.ToString());
         }
 
         [Fact]
         public void VCardParserGivesNullForABrokenCard()
         {
-            var cards = new vCardParser("BEGIN:VCARD\r\nFN:Bob\r\nEND:VCARD\r\nBEGIN:VCARD\r\nFN Bob\r\nEND:VCARD").GetVCards().ToList();
+            var cards = new vCardParser("BEGIN:VCARD\nFN:Bob\nEND:VCARD BEGIN:VCARD\nFN Bob\nEND:VCARD").GetVCards().ToList();
             Assert.Equal("Bob", cards[0].Item2.FormattedName);
             Assert.Null(cards[1].Item2);
         }

@@ -9,17 +9,14 @@ namespace Thought.vCards
     {
         public vCard(TextReader input)
         {
-            string line;
-            while ((line = input.ReadLine()) != null)
+            for (var line = input.ReadLine(); line != null; line = input.ReadLine())
             {
-                if (line.Trim().Length == 0) continue;
                 var colon = line.IndexOf(':');
-                if (colon < 1) throw new FormatException("Not a vCard property: " + line);
+                if (colon < 1 && line.Trim().Length > 0) throw new FormatException("Not a vCard line: " + line);
 
-                var name = line.Substring(0, colon).Split(';')[0].ToUpperInvariant();
-                var value = line.Substring(colon + 1);
-                if (name == "FN") FormattedName = value;
-                else if (name == "TEL") Phones.Add(new vCardPhone(value));
+                var name = line.Split(':', ';')[0].ToUpperInvariant();
+                if (name == "FN") FormattedName = line.Substring(colon + 1);
+                if (name == "TEL") Phones.Add(new vCardPhone { FullNumber = line.Substring(colon + 1) });
             }
         }
 
@@ -29,11 +26,6 @@ namespace Thought.vCards
 
     public class vCardPhone
     {
-        public vCardPhone(string fullNumber)
-        {
-            FullNumber = fullNumber;
-        }
-
         public string FullNumber { get; set; }
     }
 }

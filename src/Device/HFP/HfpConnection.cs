@@ -15,9 +15,6 @@ namespace Addin.Bluetooth.Device.HFP
 {
     public class HfpConnection : IDisposable
     {
-        // Hands-free features: three-way calling, caller id, enhanced call status.
-        private const int SupportedFeatures = 0x26;
-
         private readonly BluetoothClient _client;
         private readonly Stream _stream;
         private readonly AsyncProducerConsumerQueue<string> _lines = new AsyncProducerConsumerQueue<string>();
@@ -31,10 +28,8 @@ namespace Addin.Bluetooth.Device.HFP
         public event EventHandler<DataEventArgs> Sent;
         public event EventHandler<DataEventArgs> Received;
 
-        public static HfpConnection CreateByDeviceName(string deviceName)
-        {
-            return new HfpConnection(ConnectByDeviceName(deviceName, BluetoothService.HandsfreeAudioGateway));
-        }
+        public static HfpConnection CreateByDeviceName(string deviceName) =>
+            new HfpConnection(ConnectByDeviceName(deviceName, BluetoothService.HandsfreeAudioGateway));
 
         internal static BluetoothClient ConnectByDeviceName(string deviceName, Guid service)
         {
@@ -48,7 +43,8 @@ namespace Addin.Bluetooth.Device.HFP
         public async Task EstablishAsync()
         {
             _ = ReadAsync();
-            await SendAsync("AT+BRSF=" + SupportedFeatures);
+            // Hands-free features: three-way calling, caller id, enhanced call status.
+            await SendAsync("AT+BRSF=38");
             await SendAsync("AT+CIND=?");
             await SendAsync("AT+CIND?");
             await SendAsync("AT+CMER=3,0,0,1");
@@ -74,8 +70,7 @@ namespace Addin.Bluetooth.Device.HFP
             Sent?.Invoke(this, new DataEventArgs(data, Encoding.ASCII));
             await _stream.WriteAsync(data, 0, data.Length);
 
-            // Only the lines of this command's own result are kept, so RING, +CIEV, +CLIP and other
-            // unsolicited lines are skipped.
+            // Only this command's own result lines are kept: RING, +CIEV and other unsolicited lines are skipped.
             var prefix = command.StartsWith("AT+") ? command.Substring(2).Split('=', '?')[0] + ":" : null;
             var lines = new List<string>();
             using (var timeout = new CancellationTokenSource(5000))

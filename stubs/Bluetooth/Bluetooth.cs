@@ -1,14 +1,68 @@
-// Stand-in for a real phone (a device, not rebuilt): it answers the add-in's Hands-Free AT commands and
-// PBAP OBEX requests, keeps its own call list, and can be taken out of range and back.
+// Stand-in for 32feet.NET (InTheHand.Net), which is not served, and for the phone (a device, not rebuilt).
+// There is no radio: the devices found are the simulated phones in range, and a link is a loopback TCP
+// socket pair to one. The phone answers the add-in's Hands-Free AT commands and PBAP OBEX requests,
+// keeps its own call list, and can be taken out of range and back.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
+using Stubs.Radio;
+
+namespace InTheHand.Net
+{
+    public class BluetoothAddress
+    {
+    }
+}
+
+namespace InTheHand.Net.Bluetooth
+{
+    public static class BluetoothService
+    {
+        public static readonly Guid HandsfreeAudioGateway = new Guid("0000111F-0000-1000-8000-00805F9B34FB");
+        public static readonly Guid PhonebookAccessPse = new Guid("0000112F-0000-1000-8000-00805F9B34FB");
+    }
+}
+
+namespace InTheHand.Net.Sockets
+{
+    public class BluetoothDeviceInfo
+    {
+        public BluetoothAddress DeviceAddress { get; internal set; }
+        public string DeviceName { get; internal set; }
+    }
+
+    public class BluetoothClient : IDisposable
+    {
+        private TcpClient _link;
+
+        public BluetoothDeviceInfo[] DiscoverDevices()
+        {
+            return SimulatedPhone.InRange().Select(p => new BluetoothDeviceInfo { DeviceAddress = p.Address, DeviceName = p.Name }).ToArray();
+        }
+
+        public void Connect(BluetoothAddress address, Guid service)
+        {
+            var phone = SimulatedPhone.InRange().FirstOrDefault(p => p.Address == address)
+                ?? throw new SocketException((int)SocketError.HostUnreachable);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            _link = new TcpClient();
+            _link.Connect((IPEndPoint)listener.LocalEndpoint);
+            phone.Accept(listener.AcceptTcpClient(), service);
+            listener.Stop();
+        }
+
+        public NetworkStream GetStream() => _link.GetStream();
+
+        public void Dispose() => _link?.Close();
+    }
+}
 
 namespace Stubs.Radio
 {
@@ -32,11 +86,7 @@ namespace Stubs.Radio
 
         public string Name { get; }
         public BluetoothAddress Address { get; } = new BluetoothAddress();
-
-        public string Tones
-        {
-            get { lock (_calls) return _tones.ToString(); }
-        }
+        public string Tones => _tones.ToString();
 
         internal static SimulatedPhone[] InRange()
         {
@@ -65,18 +115,11 @@ namespace Stubs.Radio
 
         private Task ServeHandsfree(NetworkStream stream)
         {
-            var reader = new StreamReader(stream, Encoding.ASCII);
-            var command = new StringBuilder();
-            for (var c = reader.Read(); c >= 0; c = reader.Read())
+            var command = "";
+            for (int c; (c = stream.ReadByte()) >= 0; command = c == '\r' ? "" : command + (char)c)
             {
-                if (c != '\r')
-                {
-                    command.Append((char)c);
-                    continue;
-                }
-
-                var reply = Encoding.ASCII.GetBytes(string.Concat(Answer(command.ToString().Trim()).Select(l => "\r\n" + l + "\r\n")));
-                command.Clear();
+                if (c != '\r') continue;
+                var reply = Encoding.ASCII.GetBytes(string.Concat(Answer(command.Trim()).Select(l => "\r\n" + l + "\r\n")));
                 stream.Write(reply, 0, reply.Length);
             }
 
@@ -118,23 +161,21 @@ namespace Stubs.Radio
 
         private Task ServePhonebook(NetworkStream stream)
         {
-            var reader = new BinaryReader(stream);
+            var reader = new System.IO.BinaryReader(stream);
             var body = new byte[0];
             while (true)
             {
                 var opcode = reader.ReadByte();
                 var packet = reader.ReadBytes((reader.ReadByte() << 8 | reader.ReadByte()) - 3);
+
                 var reply = Frame(0xA0, opcode == 0x80 ? new byte[] { 0x10, 0, 0x10, 0, 0xCB, 0, 0, 0, 1 } : new byte[0]);
                 if (opcode == 0x83)
                 {
-                    // The owner card goes out in parts of 64 bytes.
-                    for (var i = 0; i < packet.Length; i += packet[i] >= 0xC0 ? 5 : packet[i] >= 0x80 ? 2 : packet[i + 1] << 8 | packet[i + 2])
+                    // A GET that names the owner card (0x01) gets it in parts of 64 bytes; any other card is Not Found.
+                    for (var i = 0; i < packet.Length; i += packet[i] >= 0xC0 ? 5 : packet[i + 1] << 8 | packet[i + 2])
                     {
                         if (packet[i] == 0x01)
-                        {
-                            var name = Encoding.BigEndianUnicode.GetString(packet, i + 3, (packet[i + 1] << 8 | packet[i + 2]) - 5);
-                            body = name == "telecom/pb/0.vcf" ? _ownerCard : new byte[0];
-                        }
+                            body = Encoding.BigEndianUnicode.GetString(packet, i + 3, (packet[i + 1] << 8 | packet[i + 2]) - 5) == "telecom/pb/0.vcf" ? _ownerCard : new byte[0];
                     }
 
                     var part = body.Take(64).ToArray();
