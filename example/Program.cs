@@ -37,7 +37,17 @@ namespace Example
             await session.Addin.Load(session.Cfg);
             Console.WriteLine("calls, dial <n>, answer|hangup|hold|unhold [id], dtmf <digits> [id], owner, config, ring <n> [name], away, back, quit");
             for (var line = Console.ReadLine(); line != null && line.Trim() != "quit"; line = Console.ReadLine())
-                Console.WriteLine(await session.RunAsync(line));
+            {
+                try
+                {
+                    Console.WriteLine(await session.RunAsync(line));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("error: " + ex.Message);
+                }
+            }
+
             await session.Addin.Unload();
         }
 
@@ -49,59 +59,52 @@ namespace Example
             var calls = feature?.CallHub.Calls ?? new Call[0];
             var call = calls.FirstOrDefault(c => c.Id == words.LastOrDefault()) ?? calls.FirstOrDefault();
             var arg = words.ElementAtOrDefault(1);
-            try
+            switch (words.FirstOrDefault())
             {
-                switch (words.FirstOrDefault())
-                {
-                    case "calls":
-                        return $"ready: {device?.IsReady == true}" + string.Concat(calls.Select(c =>
-                            $"\n{c.Id}: {c.CallState} {c.Info.Direction} {c.Info.Caller ?? c.Info.Called} [{c.Actions}]"));
-                    case "dial":
-                        return "call " + (await feature.MakeCallAsync(new PreparedNumber { DialString = arg }, null))?.Id;
-                    case "answer":
-                        await feature.Answer(call, null);
-                        break;
-                    case "hangup":
-                        await feature.Hangup(call);
-                        break;
-                    case "hold":
-                        await feature.Hold(call);
-                        break;
-                    case "unhold":
-                        await feature.Unhold(call);
-                        break;
-                    case "dtmf":
-                        await feature.SendDigits(call, arg);
-                        return "the phone has had the tones " + Phone.Tones;
-                    case "owner":
-                        return "owner: " + device?.OwnerContactExt;
-                    case "ring":
-                        Phone.Ring(arg, words.Length > 2 ? string.Join(" ", words.Skip(2)) : null);
-                        break;
-                    case "away":
-                        Phone.Away();
-                        break;
-                    case "back":
-                        Phone.Back();
-                        break;
-                    case "config":
-                        var control = (ConfigControl)Addin.CreateConfigControl();
-                        control.LoadConfig(Cfg);
-                        using (var form = new Form { Text = "Bluetooth", Width = 340, Height = 150 })
-                        {
-                            form.Controls.Add(control);
-                            form.Controls.Add(new Button { Text = "OK", Left = 8, Top = 72, DialogResult = DialogResult.OK });
-                            if (form.ShowDialog() == DialogResult.OK) Cfg = await control.SaveConfig();
-                        }
+                case "calls":
+                    return $"ready: {device?.IsReady == true}" + string.Concat(calls.Select(c =>
+                        $"\n{c.Id}: {c.CallState} {c.Info.Direction} {c.Info.Caller ?? c.Info.Called} [{c.Actions}]"));
+                case "dial":
+                    return "call " + (await feature.MakeCallAsync(new PreparedNumber { DialString = arg }, null))?.Id;
+                case "answer":
+                    await feature.Answer(call, null);
+                    break;
+                case "hangup":
+                    await feature.Hangup(call);
+                    break;
+                case "hold":
+                    await feature.Hold(call);
+                    break;
+                case "unhold":
+                    await feature.Unhold(call);
+                    break;
+                case "dtmf":
+                    await feature.SendDigits(call, arg);
+                    return "the phone has had the tones " + Phone.Tones;
+                case "owner":
+                    return "owner: " + device?.OwnerContactExt;
+                case "ring":
+                    Phone.Ring(arg, words.Length > 2 ? string.Join(" ", words.Skip(2)) : null);
+                    break;
+                case "away":
+                    Phone.Away();
+                    break;
+                case "back":
+                    Phone.Back();
+                    break;
+                case "config":
+                    var control = (ConfigControl)Addin.CreateConfigControl();
+                    control.LoadConfig(Cfg);
+                    using (var form = new Form { Text = "Bluetooth", Width = 340, Height = 150 })
+                    {
+                        form.Controls.Add(control);
+                        form.Controls.Add(new Button { Text = "OK", Left = 8, Top = 72, DialogResult = DialogResult.OK });
+                        if (form.ShowDialog() == DialogResult.OK) Cfg = await control.SaveConfig();
+                    }
 
-                        return "stored: " + Cfg;
-                    default:
-                        return "unknown command";
-                }
-            }
-            catch (Exception ex)
-            {
-                return "error: " + ex.Message;
+                    return "stored: " + Cfg;
+                default:
+                    return "unknown command";
             }
 
             return "done";

@@ -108,7 +108,7 @@ namespace Addin.Bluetooth.Tests
             await Run("ring 100");
             Assert.Equal("done", await Run("answer"));
             await Until("calls", "ready: True\n1: Connected Incoming  <100> [Hangup, Hold]");
-            Assert.Equal("error: The phone refused ATA: ERROR", await Run("answer"));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Run("answer"));
         }
 
         [Fact]
@@ -136,7 +136,8 @@ namespace Addin.Bluetooth.Tests
             await ConnectAsync("100");
             Assert.Equal("the phone has had the tones 12#*", await Run("dtmf 12#*"));
             await Run("hold");
-            await Until("dtmf 3", "error: Can be done on Connected calls only! (call state: Held");
+            await Until("calls", "ready: True\n1: Held Outgoind  <100> [Hangup, Unhold]");
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Run("dtmf 3"));
         }
 
         [Fact]

@@ -136,10 +136,8 @@ namespace Stubs.Radio
                 var ok = true;
                 if (command.StartsWith("AT+BRSF="))
                     lines.Add("+BRSF: 871");
-                else if (command == "AT+CIND=?")
-                    lines.Add("+CIND: (\"call\",(0,1)),(\"callsetup\",(0-3))");
-                else if (command == "AT+CIND?")
-                    lines.Add($"+CIND: {(active != null ? 1 : 0)},{(incoming != null ? 1 : 0)}");
+                else if (command.StartsWith("AT+CIND"))
+                    lines.Add(command.EndsWith("?") ? $"+CIND: {(active != null ? 1 : 0)}" : "+CIND: (\"call\",(0,1))");
                 else if (command == "AT+CLCC")
                     lines.AddRange(_calls.Select(c => $"+CLCC: {c.Index},{(c.Outgoing ? 0 : 1)},{c.Status},0,0,\"{c.Number}\",129" + (c.Name == null ? "" : $",\"{c.Name}\"")));
                 else if (command.StartsWith("ATD") && command.EndsWith(";"))

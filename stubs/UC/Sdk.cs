@@ -62,10 +62,8 @@ namespace UC.Common.Extensions
 
         public static string RemoveSpaces(this string s) => s.Replace(" ", string.Empty);
 
-        public static TValue GetValueOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> d, TKey key, TValue defaultValue)
-        {
-            return d.TryGetValue(key, out var value) ? value : defaultValue;
-        }
+        public static TValue GetValueOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> d, TKey key, TValue defaultValue) =>
+            d.TryGetValue(key, out var value) ? value : defaultValue;
     }
 }
 

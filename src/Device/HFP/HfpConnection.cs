@@ -16,13 +16,11 @@ namespace Addin.Bluetooth.Device.HFP
     public class HfpConnection : IDisposable
     {
         private readonly BluetoothClient _client;
-        private readonly Stream _stream;
         private readonly AsyncProducerConsumerQueue<string> _lines = new AsyncProducerConsumerQueue<string>();
 
         private HfpConnection(BluetoothClient client)
         {
             _client = client;
-            _stream = client.GetStream();
         }
 
         public event EventHandler<DataEventArgs> Sent;
@@ -68,7 +66,7 @@ namespace Addin.Bluetooth.Device.HFP
         {
             var data = Encoding.ASCII.GetBytes(command + "\r");
             Sent?.Invoke(this, new DataEventArgs(data, Encoding.ASCII));
-            await _stream.WriteAsync(data, 0, data.Length);
+            await _client.GetStream().WriteAsync(data, 0, data.Length);
 
             // Only this command's own result lines are kept: RING, +CIEV and other unsolicited lines are skipped.
             var prefix = command.StartsWith("AT+") ? command.Substring(2).Split('=', '?')[0] + ":" : null;
@@ -105,7 +103,7 @@ namespace Addin.Bluetooth.Device.HFP
             var rest = string.Empty;
             try
             {
-                for (int count; (count = await _stream.ReadAsync(buffer, 0, buffer.Length)) > 0;)
+                for (int count; (count = await _client.GetStream().ReadAsync(buffer, 0, buffer.Length)) > 0;)
                 {
                     Received?.Invoke(this, new DataEventArgs(buffer.Take(count).ToArray(), Encoding.ASCII));
                     var lines = (rest + Encoding.ASCII.GetString(buffer, 0, count)).Split('\r', '\n');

@@ -32,8 +32,7 @@ namespace Addin.Bluetooth.Device.Obex
             var connection = new PbapConnection(
                 HFP.HfpConnection.ConnectByDeviceName(deviceName, BluetoothService.PhonebookAccessPse));
 
-            // CONNECT (0x80): OBEX 1.0, no flags, packets up to 4 KB, and the PBAP Target (0x46); the
-            // answer carries the ConnectionId header (0xCB) that every later request repeats.
+            // CONNECT: OBEX 1.0, 4 KB packets, the PBAP Target; the answer's ConnectionId goes with each request.
             var response = connection.Request(0x80, new byte[] { 0x10, 0x00, 0x10, 0x00 }.Concat(Frame(0x46, PbapTarget)));
             connection._connectionId = Headers(response, 7).FirstOrDefault(h => h[0] == 0xCB)
                 ?? throw new IOException($"The phone refused the phonebook session (0x{response[0]:X2})");
@@ -47,8 +46,7 @@ namespace Addin.Bluetooth.Device.Obex
                 var cards = new StringBuilder();
                 foreach (var card in new[] { "telecom/pb/0.vcf", "SIM1/telecom/pb/0.vcf" })
                 {
-                    // GET (0x83) with Name (0x01) and Type (0x42); while the phone answers Continue (0x90)
-                    // the card comes in Body (0x48) and End-of-Body (0x49) headers, up to Success (0xA0).
+                    // GET with Name and Type; the card comes in Body and End-of-Body headers until Success.
                     var body = new List<byte>();
                     var request = _connectionId
                         .Concat(Frame(0x01, Encoding.BigEndianUnicode.GetBytes(card + "\0")))
@@ -76,7 +74,7 @@ namespace Addin.Bluetooth.Device.Obex
             return Frame(_reader.ReadByte(), _reader.ReadBytes((_reader.ReadByte() << 8 | _reader.ReadByte()) - 3));
         }
 
-        // A packet, like a header of text or bytes, is its code, its whole length in two bytes, then its data.
+        // A packet, like a header of text or bytes, is its code, its length in two bytes, and its data.
         private static byte[] Frame(byte code, IEnumerable<byte> data)
         {
             var bytes = data.ToArray();
@@ -85,7 +83,7 @@ namespace Addin.Bluetooth.Device.Obex
 
         private static IEnumerable<byte[]> Headers(byte[] packet, int offset)
         {
-            // The two high bits of a header's id give its form: text or bytes with a length, one byte, or four bytes.
+            // An id's two high bits give the form: text or bytes with a length, one byte, or four bytes.
             for (int i = offset, size; i < packet.Length; i += size)
             {
                 size = packet[i] >= 0xC0 ? 5 : packet[i] >= 0x80 ? 2 : packet[i + 1] << 8 | packet[i + 2];

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using Thought.vCards;
-using UC.Common.Logging;
 
 namespace Addin.Bluetooth.Device.Utilities
 {
@@ -20,14 +19,14 @@ namespace Addin.Bluetooth.Device.Utilities
         {
             foreach (Match match in Regex.Matches(_data, "BEGIN:VCARD.*?END:VCARD", RegexOptions.Singleline | RegexOptions.IgnoreCase))
             {
-                vCard card = null;
+                vCard card;
                 try
                 {
                     card = new vCard(new StringReader(match.Value));
                 }
-                catch (FormatException ex)
+                catch (FormatException)
                 {
-                    Logger.Exception(ex);
+                    card = null;
                 }
 
                 yield return Tuple.Create(match.Value, card);
