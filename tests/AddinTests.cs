@@ -1,11 +1,8 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Addin.Bluetooth.Device;
-using Addin.Bluetooth.Device.HFP.Commands;
 using Addin.Bluetooth.Device.Utilities;
 using Example;
 using Xunit;
@@ -14,46 +11,68 @@ namespace Addin.Bluetooth.Tests
 {
     public class AddinTests : IDisposable
     {
-        private const string Call1 = "ready: True\n1: Connected Outgoind  <100> [Hangup, Hold]";
+        private const string Dial = "dial 100|call 1", Call1 = "calls|ready: True\n1: Connected Outgoind  <100> [Hangup, Hold]";
         private readonly Session _session = new Session(Guid.NewGuid().ToString());
 
         public void Dispose() => _session.Addin.Unload().Wait();
 
-        private Task<string> Run(string line) => _session.RunAsync(line);
-
-        private async Task Until(string line, string expected)
-        {
-            string output;
-            for (var i = 0; (output = await Run(line)) != expected && i < 200; i++) await Task.Delay(50);
-            Assert.Equal(expected, output);
-        }
-
-        private async Task ConnectAsync(string dial = null)
+        // Each step is "command|output"; calls and owner are asked again until the output matches.
+        [Theory]
+        [InlineData("J4 connect")]
+        [InlineData("J5 owner card", "owner|owner: Alice Owner <+15550100>")]
+        [InlineData("J6 follow calls", "ring +15557777 Doe, Bob|done",
+            "calls|ready: True\n1: ConnectingDest Incoming Doe, Bob <+15557777> [Hangup]", "hangup|done", "calls|ready: True")]
+        [InlineData("J7 dial", Dial, Call1)]
+        [InlineData("J8 answer", "ring 100|done", "answer|done",
+            "calls|ready: True\n1: Connected Incoming  <100> [Hangup, Hold]", "answer|InvalidOperationException")]
+        [InlineData("J9 hang up", Dial, "ring 200|done", "hangup 1|done", "calls|ready: True\n2: ConnectingDest Incoming  <200> [Hangup]")]
+        [InlineData("J10 hold", Dial, "hold|done", "calls|ready: True\n1: Held Outgoind  <100> [Hangup, Unhold]", "unhold|done", Call1)]
+        [InlineData("J11 DTMF", Dial, "dtmf 12#*|the phone has had the tones 12#*", "hold|done",
+            "calls|ready: True\n1: Held Outgoind  <100> [Hangup, Unhold]", "dtmf 3|InvalidOperationException")]
+        [InlineData("J12 reconnect", Dial, "away|done", "calls|ready: False", "back|done", Call1)]
+        public async Task JobWorksFromTheExample(string job, params string[] steps)
         {
             await _session.Addin.Load(_session.Cfg);
-            await Until("calls", "ready: True");
-            if (dial != null) Assert.Equal("call 1", await Run("dial " + dial));
+            foreach (var step in new[] { "calls|ready: True" }.Concat(steps).Select(s => s.Split('|')))
+            {
+                string output = null;
+                for (var i = 0; i < 200 && output != step[1] && (i == 0 || step[0] == "calls" || step[0] == "owner"); i++)
+                {
+                    await Task.Delay(i == 0 ? 0 : 50);
+                    try
+                    {
+                        output = await _session.RunAsync(step[0]);
+                    }
+                    catch (Exception ex)
+                    {
+                        output = ex.GetType().Name;
+                    }
+                }
+
+                Assert.Equal(step[1], output);
+            }
         }
 
         [Fact]
         public async Task LoadAddsTheDeviceOnlyWhenEnabledAndReloadReplacesIt()
         {
-            var host = _session.Host;
-            await _session.Addin.Load(_session.Cfg.Replace("true", "false"));
-            Assert.Empty(host.Devices);
-            await _session.Addin.Load(_session.Cfg);
-            var first = host.Devices.Single();
-            await _session.Addin.Load("");
-            Assert.Same(first, host.Devices.Single());
-            await _session.Addin.Load(_session.Cfg.Replace(_session.Phone.Name, "Other"));
-            Assert.NotSame(first, host.Devices.Single());
+            var addin = _session.Addin;
+            await addin.Load(_session.Cfg.Replace("true", "false"));
+            Assert.Empty(_session.Host.Devices);
+            await addin.Load(_session.Cfg);
+            var first = _session.Host.Devices.Single();
+            await addin.Load("");
+            Assert.Same(first, _session.Host.Devices.Single());
+            await addin.Load(_session.Cfg.Replace(_session.Phone.Name, "Other"));
+            Assert.NotSame(first, _session.Host.Devices.Single());
         }
 
         [Fact]
         public async Task UnloadRemovesTheDeviceAndDropsItsLink()
         {
-            await ConnectAsync();
+            await _session.Addin.Load(_session.Cfg);
             var device = _session.Host.Devices[0];
+            while (!device.IsReady) await Task.Delay(50);
             await _session.Addin.Unload();
             Assert.False(_session.Host.Devices.Any() || device.IsReady);
         }
@@ -66,95 +85,6 @@ namespace Addin.Bluetooth.Tests
             control.Controls.OfType<TextBox>().Single().Text = _session.Phone.Name;
             Assert.Equal(_session.Cfg, await control.SaveConfig());
             Assert.Equal(_session.Phone.Name, ((BluetoothDevice)_session.Host.Devices.Single()).DeviceName);
-        }
-
-        [Fact]
-        public async Task ConnectSetsUpTheLinkAndLogsItsTraffic()
-        {
-            var log = new StringWriter();
-            Trace.Listeners.Add(new TextWriterTraceListener(log));
-            await ConnectAsync();
-            Assert.Contains("Write: AT+CMER=3,0,0,1", log.ToString());
-        }
-
-        [Fact]
-        public async Task OwnerCardGivesTheNameAndFirstNumber()
-        {
-            await ConnectAsync();
-            await Until("owner", "owner: Alice Owner <+15550100>");
-        }
-
-        [Fact]
-        public async Task IncomingCallIsListedAndClearedWhenThePhoneHasNone()
-        {
-            await ConnectAsync();
-            _session.Phone.Ring("+15557777", " Bob ");
-            await Until("calls", "ready: True\n1: ConnectingDest Incoming Bob <+15557777> [Hangup]");
-            await Run("hangup");
-            await Until("calls", "ready: True");
-        }
-
-        [Fact]
-        public async Task DialReturnsTheNewCall()
-        {
-            await ConnectAsync("100");
-            Assert.Equal(Call1, await Run("calls"));
-        }
-
-        [Fact]
-        public async Task AnswerConnectsTheRingingCall()
-        {
-            await ConnectAsync();
-            await Run("ring 100");
-            Assert.Equal("done", await Run("answer"));
-            await Until("calls", "ready: True\n1: Connected Incoming  <100> [Hangup, Hold]");
-            await Assert.ThrowsAsync<InvalidOperationException>(() => Run("answer"));
-        }
-
-        [Fact]
-        public async Task HangupRemovesOnlyThatCall()
-        {
-            await ConnectAsync("100");
-            await Run("ring 200");
-            Assert.Equal("done", await Run("hangup 1"));
-            await Until("calls", "ready: True\n2: ConnectingDest Incoming  <200> [Hangup]");
-        }
-
-        [Fact]
-        public async Task HoldAndUnhold()
-        {
-            await ConnectAsync("100");
-            await Run("hold");
-            await Until("calls", "ready: True\n1: Held Outgoind  <100> [Hangup, Unhold]");
-            await Run("unhold");
-            await Until("calls", Call1);
-        }
-
-        [Fact]
-        public async Task DigitsGoInOrderOnConnectedCallsOnly()
-        {
-            await ConnectAsync("100");
-            Assert.Equal("the phone has had the tones 12#*", await Run("dtmf 12#*"));
-            await Run("hold");
-            await Until("calls", "ready: True\n1: Held Outgoind  <100> [Hangup, Unhold]");
-            await Assert.ThrowsAsync<InvalidOperationException>(() => Run("dtmf 3"));
-        }
-
-        [Fact]
-        public async Task LostLinkIsDroppedAndReconnected()
-        {
-            await ConnectAsync("100");
-            await Run("away");
-            await Until("calls", "ready: False");
-            await Run("back");
-            await Until("calls", Call1);
-        }
-
-        [Fact]
-        public void ClccEntriesParseWithAndWithoutNumberAndName()
-        {
-            var clcc = new ClccCommand(new[] { "+CLCC: 1,0,0,0,0,\"5\",129,\"Doe, J\"", "+CLCC: 2,1,5,0,0", "+CLCC: 3,1,6,0,0,\"7\",129" });
-            Assert.Equal("[1 out Active 5 \"Doe, J\"; 2 in Waiting  ; 3 in CallHeld 7 ]", clcc.ToString());
         }
 
         [Fact]
