@@ -40,7 +40,7 @@ namespace Example
             {
                 try
                 {
-                    Console.WriteLine(await session.RunAsync(line));
+                    Console.WriteLine(await session.RunAsync(line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)));
                 }
                 catch (Exception ex)
                 {
@@ -51,9 +51,8 @@ namespace Example
             await session.Addin.Unload();
         }
 
-        public async Task<string> RunAsync(string line)
+        public async Task<string> RunAsync(params string[] words)
         {
-            var words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             var device = Host.Devices.FirstOrDefault();
             var feature = (TelephonyFeature<BluetoothDevice>)device?.GetFeature(FeatureType.Telephony);
             var calls = feature?.CallHub.Calls ?? new Call[0];

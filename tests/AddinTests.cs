@@ -9,15 +9,15 @@ using Xunit;
 
 namespace Addin.Bluetooth.Tests
 {
-    public class AddinTests : IDisposable
+    public class AddinTests
     {
         private const string Dial = "dial 100|call 1", Call1 = "calls|ready: True\n1: Connected Outgoind  <100> [Hangup, Hold]";
         private readonly Session _session = new Session(Guid.NewGuid().ToString());
 
-        public void Dispose() => _session.Addin.Unload().Wait();
-
-        // Each step is "command|output"; calls and owner are asked again until the output matches.
+        // Each step is "command|output"; calls and owner are asked again until the output matches. Every
+        // job ends with the add-in unloaded.
         [Theory]
+        [InlineData("J2 unload")]
         [InlineData("J4 connect")]
         [InlineData("J5 owner card", "owner|owner: Alice Owner <+15550100>")]
         [InlineData("J6 follow calls", "ring +15557777 Doe, Bob|done",
@@ -41,7 +41,7 @@ namespace Addin.Bluetooth.Tests
                     await Task.Delay(i == 0 ? 0 : 50);
                     try
                     {
-                        output = await _session.RunAsync(step[0]);
+                        output = await _session.RunAsync(step[0].Split(' '));
                     }
                     catch (Exception ex)
                     {
@@ -49,8 +49,12 @@ namespace Addin.Bluetooth.Tests
                     }
                 }
 
-                Assert.Equal(step[1], output);
+                Assert.Equal($"{job}: {step[1]}", $"{job}: {output}");
             }
+
+            var device = _session.Host.Devices[0];
+            await _session.Addin.Unload();
+            Assert.False(_session.Host.Devices.Any() || device.IsReady);
         }
 
         [Fact]
@@ -65,26 +69,19 @@ namespace Addin.Bluetooth.Tests
             Assert.Same(first, _session.Host.Devices.Single());
             await addin.Load(_session.Cfg.Replace(_session.Phone.Name, "Other"));
             Assert.NotSame(first, _session.Host.Devices.Single());
-        }
-
-        [Fact]
-        public async Task UnloadRemovesTheDeviceAndDropsItsLink()
-        {
-            await _session.Addin.Load(_session.Cfg);
-            var device = _session.Host.Devices[0];
-            while (!device.IsReady) await Task.Delay(50);
-            await _session.Addin.Unload();
-            Assert.False(_session.Host.Devices.Any() || device.IsReady);
+            await addin.Unload();
         }
 
         [Fact]
         public async Task ConfigControlSavesAndReloadsTheAddin()
         {
+            WindowsFormsSynchronizationContext.AutoInstall = false;
             var control = (ConfigControl)_session.Addin.CreateConfigControl();
             control.LoadConfig(_session.Cfg.Replace(_session.Phone.Name, "Old"));
             control.Controls.OfType<TextBox>().Single().Text = _session.Phone.Name;
             Assert.Equal(_session.Cfg, await control.SaveConfig());
             Assert.Equal(_session.Phone.Name, ((BluetoothDevice)_session.Host.Devices.Single()).DeviceName);
+            await _session.Addin.Unload();
         }
 
         [Fact]

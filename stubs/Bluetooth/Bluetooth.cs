@@ -1,7 +1,5 @@
-// Stand-in for 32feet.NET (InTheHand.Net), which is not served, and for the phone (a device, not rebuilt).
-// There is no radio: the devices found are the simulated phones in range, and a link is a loopback TCP
-// socket pair to one. The phone answers the add-in's Hands-Free AT commands and PBAP OBEX requests,
-// keeps its own call list, and can be taken out of range and back.
+// Stand-in for 32feet.NET (InTheHand.Net), which is not served, with no radio: the devices found are
+// simulated phones (a device, not rebuilt) in range, and a link is a loopback TCP socket pair to one.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -119,27 +117,23 @@ namespace Stubs.Radio
             for (int c; (c = stream.ReadByte()) >= 0; command = c == '\r' ? "" : command + (char)c)
             {
                 if (c != '\r') continue;
-                var reply = Encoding.ASCII.GetBytes(string.Concat(Answer(command.Trim()).Select(l => "\r\n" + l + "\r\n")));
+                var reply = Encoding.ASCII.GetBytes(Answer(command.Trim()));
                 stream.Write(reply, 0, reply.Length);
             }
 
             return Task.CompletedTask;
         }
 
-        private List<string> Answer(string command)
+        private string Answer(string command)
         {
             lock (_calls)
             {
                 var active = _calls.FirstOrDefault(c => c.Status == 0);
                 var incoming = _calls.FirstOrDefault(c => c.Status == 4);
-                var lines = new List<string> { incoming != null ? "RING" : "" };
-                var ok = true;
-                if (command.StartsWith("AT+BRSF="))
-                    lines.Add("+BRSF: 871");
-                else if (command.StartsWith("AT+CIND"))
-                    lines.Add(command.EndsWith("?") ? $"+CIND: {(active != null ? 1 : 0)}" : "+CIND: (\"call\",(0,1))");
-                else if (command == "AT+CLCC")
-                    lines.AddRange(_calls.Select(c => $"+CLCC: {c.Index},{(c.Outgoing ? 0 : 1)},{c.Status},0,0,\"{c.Number}\",129" + (c.Name == null ? "" : $",\"{c.Name}\"")));
+                // While a call rings, RING comes unsolicited before each answer.
+                var reply = incoming != null ? "\r\nRING\r\n" : "";
+                if (command == "AT+CLCC")
+                    reply += string.Concat(_calls.Select(c => $"\r\n+CLCC: {c.Index},{(c.Outgoing ? 0 : 1)},{c.Status},0,0,\"{c.Number}\",129{(c.Name == null ? "" : $",\"{c.Name}\"")}\r\n"));
                 else if (command.StartsWith("ATD") && command.EndsWith(";"))
                     _calls.Add(new PhoneCall { Index = _nextIndex++, Outgoing = true, Number = command.Substring(3, command.Length - 4) });
                 else if (command == "ATA" && incoming != null)
@@ -150,10 +144,9 @@ namespace Stubs.Radio
                     _calls.Where(c => c.Status <= 1).ToList().ForEach(c => c.Status = 1 - c.Status);
                 else if (command.StartsWith("AT+VTS=") && active != null)
                     _tones.Append(command.Substring(7));
-                else
-                    ok = command == "AT+CMER=3,0,0,1";
-                lines.Add(ok ? "OK" : "ERROR");
-                return lines;
+                else if (!command.StartsWith("AT+BRSF=") && !command.StartsWith("AT+CIND") && !command.StartsWith("AT+CMER="))
+                    return reply + "\r\nERROR\r\n";
+                return reply + "\r\nOK\r\n";
             }
         }
 
@@ -169,13 +162,10 @@ namespace Stubs.Radio
                 var reply = Frame(0xA0, opcode == 0x80 ? new byte[] { 0x10, 0, 0x10, 0, 0xCB, 0, 0, 0, 1 } : new byte[0]);
                 if (opcode == 0x83)
                 {
-                    // A GET that names the owner card (0x01) gets it in parts of 64 bytes; any other card is Not Found.
-                    for (var i = 0; i < packet.Length; i += packet[i] >= 0xC0 ? 5 : packet[i + 1] << 8 | packet[i + 2])
-                    {
-                        if (packet[i] == 0x01)
-                            body = Encoding.BigEndianUnicode.GetString(packet, i + 3, (packet[i + 1] << 8 | packet[i + 2]) - 5) == "telecom/pb/0.vcf" ? _ownerCard : new byte[0];
-                    }
-
+                    // A GET whose Name header, after the ConnectionId, is the owner card gets it in parts of
+                    // 64 bytes; any other card is Not Found.
+                    if (packet.Length > 8 && packet[5] == 0x01)
+                        body = Encoding.BigEndianUnicode.GetString(packet, 8, (packet[6] << 8 | packet[7]) - 5) == "telecom/pb/0.vcf" ? _ownerCard : new byte[0];
                     var part = body.Take(64).ToArray();
                     body = body.Skip(64).ToArray();
                     reply = part.Length == 0 ? Frame(0xC4, part) : Frame(body.Length > 0 ? 0x90 : 0xA0, Frame(body.Length > 0 ? 0x48 : 0x49, part));

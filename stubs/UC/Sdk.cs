@@ -46,11 +46,10 @@ namespace UC.Common.Contacts
 
 namespace UC.Common.Conversation
 {
-    public class Contact : ContactInfo
+    [Flags]
+    public enum CallAction
     {
-        public Contact(ContactInfo info) : base(info.Number, info.Name)
-        {
-        }
+        Answer = 1, Drop = 2, Hangup = 4, Hold = 8, Unhold = 16, StopDtmf = 32
     }
 }
 
@@ -201,7 +200,7 @@ namespace UC.Common.Device
 
         public DeviceType DeviceType { get; }
         public bool IsReady { get; protected set; }
-        public Contact OwnerContactExt { get; protected set; }
+        public ContactInfo OwnerContactExt { get; protected set; }
 
         public async Task Load(DeviceLoadInfo info)
         {
@@ -232,7 +231,7 @@ namespace UC.Common.Device
             await InnerUnload(reset);
         }
 
-        public Contact CreateContact(ContactInfo info) => new Contact(info);
+        public ContactInfo CreateContact(ContactInfo info) => info;
 
         protected void ReadyState(bool ready, HookState hookState)
         {
@@ -267,12 +266,6 @@ namespace UC.Common.Device.Features
     public enum UpdateCallAction
     {
         AllProperties
-    }
-
-    [Flags]
-    public enum CallAction
-    {
-        Answer = 1, Drop = 2, Hangup = 4, Hold = 8, Unhold = 16, StopDtmf = 32
     }
 
     public interface IFeature
@@ -340,9 +333,9 @@ namespace UC.Common.Device.Features
         public CallState State { get; }
         public CallDirection Direction { get; set; }
         public bool IsCallerOwner { get; set; }
-        public Contact Caller { get; set; }
+        public ContactInfo Caller { get; set; }
         public bool IsCalledOwner { get; set; }
-        public Contact Called { get; set; }
+        public ContactInfo Called { get; set; }
         public object Data { get; set; }
     }
 

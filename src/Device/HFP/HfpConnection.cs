@@ -65,7 +65,7 @@ namespace Addin.Bluetooth.Device.HFP
         private async Task<List<string>> SendAsync(string command)
         {
             var data = Encoding.ASCII.GetBytes(command + "\r");
-            Sent?.Invoke(this, new DataEventArgs(data, Encoding.ASCII));
+            Sent?.Invoke(this, new DataEventArgs { Buffer = data, Encoding = Encoding.ASCII });
             await _client.GetStream().WriteAsync(data, 0, data.Length);
 
             // Only this command's own result lines are kept: RING, +CIEV and other unsolicited lines are skipped.
@@ -105,7 +105,7 @@ namespace Addin.Bluetooth.Device.HFP
             {
                 for (int count; (count = await _client.GetStream().ReadAsync(buffer, 0, buffer.Length)) > 0;)
                 {
-                    Received?.Invoke(this, new DataEventArgs(buffer.Take(count).ToArray(), Encoding.ASCII));
+                    Received?.Invoke(this, new DataEventArgs { Buffer = buffer.Take(count).ToArray(), Encoding = Encoding.ASCII });
                     var lines = (rest + Encoding.ASCII.GetString(buffer, 0, count)).Split('\r', '\n');
                     rest = lines.Last();
                     foreach (var line in lines.Take(lines.Length - 1).Where(l => l.Length > 0))

@@ -15,16 +15,14 @@ namespace Addin.Bluetooth.Device.Obex
             { 0x79, 0x61, 0x35, 0xF0, 0xF0, 0xC5, 0x11, 0xD8, 0x09, 0x66, 0x08, 0x00, 0x20, 0x0C, 0x9A, 0x66 };
 
         private readonly BluetoothClient _client;
-        private readonly Stream _stream;
         private readonly BinaryReader _reader;
         private byte[] _connectionId;
 
         private PbapConnection(BluetoothClient client)
         {
             _client = client;
-            _stream = client.GetStream();
-            _stream.ReadTimeout = 5000;
-            _reader = new BinaryReader(_stream);
+            _reader = new BinaryReader(client.GetStream());
+            _reader.BaseStream.ReadTimeout = 5000;
         }
 
         public static PbapConnection CreateByDeviceName(string deviceName)
@@ -70,7 +68,7 @@ namespace Addin.Bluetooth.Device.Obex
         private byte[] Request(byte opcode, IEnumerable<byte> data)
         {
             var packet = Frame(opcode, data);
-            _stream.Write(packet, 0, packet.Length);
+            _reader.BaseStream.Write(packet, 0, packet.Length);
             return Frame(_reader.ReadByte(), _reader.ReadBytes((_reader.ReadByte() << 8 | _reader.ReadByte()) - 3));
         }
 

@@ -4,13 +4,7 @@ namespace Addin.Bluetooth.Device.HFP.EventArgs
 {
     public class DataEventArgs : System.EventArgs
     {
-        public DataEventArgs(byte[] buffer, Encoding encoding)
-        {
-            Buffer = buffer;
-            Encoding = encoding;
-        }
-
-        public byte[] Buffer { get; }
-        public Encoding Encoding { get; }
+        public byte[] Buffer { get; set; }
+        public Encoding Encoding { get; set; }
     }
 }
