@@ -35,7 +35,7 @@ namespace Example
             Trace.AutoFlush = true;
             var session = new Session(args.FirstOrDefault() ?? "My Phone");
             await session.Addin.Load(session.Cfg);
-            Console.WriteLine("calls, dial <n>, answer|hangup|hold|unhold [id], dtmf <digits> [id], owner, config, ring <n> [name], away, back, quit");
+            Console.WriteLine("Ready for commands (see README.md), or quit");
             for (var line = Console.ReadLine(); line != null && line.Trim() != "quit"; line = Console.ReadLine())
             {
                 try
@@ -94,10 +94,11 @@ namespace Example
                 case "config":
                     var control = (ConfigControl)Addin.CreateConfigControl();
                     control.LoadConfig(Cfg);
-                    using (var form = new Form { Text = "Bluetooth", Width = 340, Height = 150 })
+                    control.Dock = DockStyle.Fill;
+                    using (var form = new Form { Text = "Bluetooth", Height = 150 })
                     {
                         form.Controls.Add(control);
-                        form.Controls.Add(new Button { Text = "OK", Left = 8, Top = 72, DialogResult = DialogResult.OK });
+                        form.Controls.Add(new Button { Text = "OK", Dock = DockStyle.Bottom, DialogResult = DialogResult.OK });
                         if (form.ShowDialog() == DialogResult.OK) Cfg = await control.SaveConfig();
                     }
 

@@ -8,16 +8,13 @@ namespace Addin.Bluetooth
     public class ConfigControl : UserControl, IAddinConfigControl
     {
         private readonly BluetoothAddin _addin;
-        private readonly CheckBox _enabled = new CheckBox { Text = "Enabled", Left = 8, Top = 8 };
-        private readonly TextBox _deviceName = new TextBox { Left = 100, Top = 36, Width = 200 };
+        private readonly CheckBox _enabled = new CheckBox { Text = "Enabled", Dock = DockStyle.Top };
+        private readonly TextBox _deviceName = new TextBox { Dock = DockStyle.Top };
 
         public ConfigControl(BluetoothAddin addin)
         {
             _addin = addin;
-            Size = new System.Drawing.Size(310, 64);
-            Controls.Add(_enabled);
-            Controls.Add(new Label { Text = "Device name:", Left = 8, Top = 39, Width = 90 });
-            Controls.Add(_deviceName);
+            Controls.AddRange(new Control[] { _deviceName, new Label { Text = "Device name:", Dock = DockStyle.Top }, _enabled });
         }
 
         public void LoadConfig(string cfg)

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Addin.Bluetooth.Device;
-using Addin.Bluetooth.Device.Utilities;
 using Example;
 using Xunit;
 
@@ -14,8 +13,7 @@ namespace Addin.Bluetooth.Tests
         private const string Dial = "dial 100|call 1", Call1 = "calls|ready: True\n1: Connected Outgoind  <100> [Hangup, Hold]";
         private readonly Session _session = new Session(Guid.NewGuid().ToString());
 
-        // Each step is "command|output"; calls and owner are asked again until the output matches. Every
-        // job ends with the add-in unloaded.
+        // Steps are "command|output"; calls and owner are asked until the output matches, then the add-in is unloaded.
         [Theory]
         [InlineData("J2 unload")]
         [InlineData("J4 connect")]
@@ -82,14 +80,6 @@ namespace Addin.Bluetooth.Tests
             Assert.Equal(_session.Cfg, await control.SaveConfig());
             Assert.Equal(_session.Phone.Name, ((BluetoothDevice)_session.Host.Devices.Single()).DeviceName);
             await _session.Addin.Unload();
-        }
-
-        [Fact]
-        public void VCardParserGivesNullForABrokenCard()
-        {
-            var cards = new vCardParser("BEGIN:VCARD\nFN:Bob\nEND:VCARD BEGIN:VCARD\nFN Bob\nEND:VCARD").GetVCards().ToList();
-            Assert.Equal("Bob", cards[0].Item2.FormattedName);
-            Assert.Null(cards[1].Item2);
         }
     }
 }

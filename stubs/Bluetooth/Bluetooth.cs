@@ -130,8 +130,7 @@ namespace Stubs.Radio
             {
                 var active = _calls.FirstOrDefault(c => c.Status == 0);
                 var incoming = _calls.FirstOrDefault(c => c.Status == 4);
-                // While a call rings, RING comes unsolicited before each answer.
-                var reply = incoming != null ? "\r\nRING\r\n" : "";
+                var reply = "";
                 if (command == "AT+CLCC")
                     reply += string.Concat(_calls.Select(c => $"\r\n+CLCC: {c.Index},{(c.Outgoing ? 0 : 1)},{c.Status},0,0,\"{c.Number}\",129{(c.Name == null ? "" : $",\"{c.Name}\"")}\r\n"));
                 else if (command.StartsWith("ATD") && command.EndsWith(";"))
@@ -139,7 +138,7 @@ namespace Stubs.Radio
                 else if (command == "ATA" && incoming != null)
                     incoming.Status = 0;
                 else if (command == "AT+CHUP" && _calls.Count > 0)
-                    _calls.Remove(_calls.FirstOrDefault(c => c.Status != 1) ?? _calls[0]);
+                    _calls.RemoveAt(0);
                 else if (command == "AT+CHLD=2")
                     _calls.Where(c => c.Status <= 1).ToList().ForEach(c => c.Status = 1 - c.Status);
                 else if (command.StartsWith("AT+VTS=") && active != null)

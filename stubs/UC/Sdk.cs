@@ -31,11 +31,7 @@ namespace UC.Common.Contacts
 {
     public class ContactInfo
     {
-        public ContactInfo(string number, string name, string email = null)
-        {
-            Number = number;
-            Name = name;
-        }
+        public ContactInfo(string number, string name, string email = null) => (Number, Name) = (number, name);
 
         public string Number { get; }
         public string Name { get; }
@@ -58,9 +54,7 @@ namespace UC.Common.Extensions
     public static class Extensions
     {
         public static bool IsNullOrEmpty(this string s) => string.IsNullOrEmpty(s);
-
         public static string RemoveSpaces(this string s) => s.Replace(" ", string.Empty);
-
         public static TValue GetValueOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> d, TKey key, TValue defaultValue) =>
             d.TryGetValue(key, out var value) ? value : defaultValue;
     }
@@ -71,7 +65,6 @@ namespace UC.Common.Analytics
     public class Analyst
     {
         public static Analyst Current { get; } = new Analyst();
-
         public void TrackEvent(string name) => Logger.Trace(name);
     }
 }
@@ -85,7 +78,7 @@ namespace UC.Common.Logging
 
     public static class Logger
     {
-        public static void Trace(string message) => System.Diagnostics.Trace.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {message}");
+        public static void Trace(string message) => System.Diagnostics.Trace.WriteLine(message);
         public static void Debug(string message) => Trace(message);
         public static void Exception(Exception ex) => Trace(ex.ToString());
     }
@@ -141,7 +134,6 @@ namespace UC.AddinHost
         public List<DeviceBase> Devices { get; } = new List<DeviceBase>();
 
         public void AddDevice(DeviceBase device) => Devices.Add(device);
-
         public void RemoveDevice(DeviceBase device) => Devices.Remove(device);
     }
 }
@@ -193,10 +185,7 @@ namespace UC.Common.Device
         private readonly CancellationTokenSource _stop = new CancellationTokenSource();
         private Task _keepAlive = Task.CompletedTask;
 
-        protected DeviceBase(DeviceType type)
-        {
-            DeviceType = type;
-        }
+        protected DeviceBase(DeviceType type) => DeviceType = type;
 
         public DeviceType DeviceType { get; }
         public bool IsReady { get; protected set; }
@@ -282,11 +271,7 @@ namespace UC.Common.Device.Features
     {
         private HookState _hookState;
 
-        protected TelephonyFeature(T device)
-        {
-            Device = device;
-            CallHub = new CallHub(this);
-        }
+        protected TelephonyFeature(T device) => (Device, CallHub) = (device, new CallHub(this));
 
         public T Device { get; }
         public CallHub CallHub { get; }
@@ -323,11 +308,7 @@ namespace UC.Common.Device.Features
 
     public class CallUpdateInfo
     {
-        public CallUpdateInfo(string id, CallState state)
-        {
-            Id = id;
-            State = state;
-        }
+        public CallUpdateInfo(string id, CallState state) => (Id, State) = (id, state);
 
         public string Id { get; }
         public CallState State { get; }
@@ -341,10 +322,7 @@ namespace UC.Common.Device.Features
 
     public class Call
     {
-        protected Call(ITelephonyFeature feature, CallUpdateInfo info)
-        {
-            Info = info;
-        }
+        protected Call(ITelephonyFeature feature, CallUpdateInfo info) => Info = info;
 
         public object SyncRoot { get; } = new object();
         public CallUpdateInfo Info { get; internal set; }
@@ -363,10 +341,7 @@ namespace UC.Common.Device.Features
         private readonly ITelephonyFeature _feature;
         private readonly List<Call> _calls = new List<Call>();
 
-        public CallHub(ITelephonyFeature feature)
-        {
-            _feature = feature;
-        }
+        public CallHub(ITelephonyFeature feature) => _feature = feature;
 
         public Call[] Calls
         {
@@ -391,9 +366,6 @@ namespace UC.Common.Device.Features
             lock (_calls) _calls.RemoveAll(c => !ids.Contains(c.Id));
         }
 
-        public void ClearCalls()
-        {
-            lock (_calls) _calls.Clear();
-        }
+        public void ClearCalls() => RemoveCallsExcept(new string[0]);
     }
 }

@@ -18,10 +18,7 @@ namespace Addin.Bluetooth.Device.HFP
         private readonly BluetoothClient _client;
         private readonly AsyncProducerConsumerQueue<string> _lines = new AsyncProducerConsumerQueue<string>();
 
-        private HfpConnection(BluetoothClient client)
-        {
-            _client = client;
-        }
+        private HfpConnection(BluetoothClient client) => _client = client;
 
         public event EventHandler<DataEventArgs> Sent;
         public event EventHandler<DataEventArgs> Received;
@@ -49,17 +46,11 @@ namespace Addin.Bluetooth.Device.HFP
         }
 
         public Task DialAsync(string number) => SendAsync($"ATD{number};");
-
         public async Task<ClccCommand> GetCurrentCallsAsync() => new ClccCommand(await SendAsync("AT+CLCC"));
-
         public Task AnswerAsync() => SendAsync("ATA");
-
         public Task HangUpAsync() => SendAsync("AT+CHUP");
-
         public Task HoldAsync() => SendAsync("AT+CHLD=2");
-
         public Task UnholdAsync() => SendAsync("AT+CHLD=2");
-
         public Task SendDtmf(string symbol) => SendAsync("AT+VTS=" + symbol);
 
         private async Task<List<string>> SendAsync(string command)

@@ -41,7 +41,7 @@ namespace Addin.Bluetooth.Device.Obex
         {
             return Task.Run(() =>
             {
-                var cards = new StringBuilder();
+                var cards = "";
                 foreach (var card in new[] { "telecom/pb/0.vcf", "SIM1/telecom/pb/0.vcf" })
                 {
                     // GET with Name and Type; the card comes in Body and End-of-Body headers until Success.
@@ -58,10 +58,10 @@ namespace Addin.Bluetooth.Device.Obex
                     }
                     while (response[0] == 0x90);
 
-                    if (response[0] == 0xA0) cards.Append(Encoding.UTF8.GetString(body.ToArray()));
+                    if (response[0] == 0xA0) cards += Encoding.UTF8.GetString(body.ToArray());
                 }
 
-                return cards.ToString();
+                return cards;
             });
         }
 

@@ -10,10 +10,7 @@ namespace Addin.Bluetooth.Device.Utilities
     {
         private readonly string _data;
 
-        public vCardParser(string data)
-        {
-            _data = data;
-        }
+        public vCardParser(string data) => _data = data;
 
         public IEnumerable<Tuple<string, vCard>> GetVCards()
         {

@@ -6,10 +6,7 @@ namespace Addin.Bluetooth.Device.HFP.Commands
 {
     public class ClccCommand
     {
-        public ClccCommand(IEnumerable<string> lines)
-        {
-            Entries = lines.Select(line => new Entry(line)).ToList();
-        }
+        public ClccCommand(IEnumerable<string> lines) => Entries = lines.Select(line => new Entry(line)).ToList();
 
         public IReadOnlyList<Entry> Entries { get; }
 
