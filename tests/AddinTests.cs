@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Addin.Bluetooth.Device;
 using Example;
 using Xunit;
 
@@ -16,6 +15,7 @@ namespace Addin.Bluetooth.Tests
         // Steps are "command|output"; calls and owner are asked until the output matches, then the add-in is unloaded.
         [Theory]
         [InlineData("J2 unload")]
+        [InlineData("J3 configure")]
         [InlineData("J4 connect")]
         [InlineData("J5 owner card", "owner|owner: Alice Owner <+15550100>")]
         [InlineData("J6 follow calls", "ring +15557777 Doe, Bob|done",
@@ -30,7 +30,12 @@ namespace Addin.Bluetooth.Tests
         [InlineData("J12 reconnect", Dial, "away|done", "calls|ready: False", "back|done", Call1)]
         public async Task JobWorksFromTheExample(string job, params string[] steps)
         {
-            await _session.Addin.Load(_session.Cfg);
+            // The add-in is loaded as the host loads it when its config control saves.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            var control = (ConfigControl)_session.Addin.CreateConfigControl();
+            control.LoadConfig(_session.Cfg.Replace(_session.Phone.Name, "Old"));
+            control.Controls.OfType<TextBox>().Single().Text = _session.Phone.Name;
+            Assert.Equal(_session.Cfg, await control.SaveConfig());
             foreach (var step in new[] { "calls|ready: True" }.Concat(steps).Select(s => s.Split('|')))
             {
                 string output = null;
@@ -68,18 +73,6 @@ namespace Addin.Bluetooth.Tests
             await addin.Load(_session.Cfg.Replace(_session.Phone.Name, "Other"));
             Assert.NotSame(first, _session.Host.Devices.Single());
             await addin.Unload();
-        }
-
-        [Fact]
-        public async Task ConfigControlSavesAndReloadsTheAddin()
-        {
-            WindowsFormsSynchronizationContext.AutoInstall = false;
-            var control = (ConfigControl)_session.Addin.CreateConfigControl();
-            control.LoadConfig(_session.Cfg.Replace(_session.Phone.Name, "Old"));
-            control.Controls.OfType<TextBox>().Single().Text = _session.Phone.Name;
-            Assert.Equal(_session.Cfg, await control.SaveConfig());
-            Assert.Equal(_session.Phone.Name, ((BluetoothDevice)_session.Host.Devices.Single()).DeviceName);
-            await _session.Addin.Unload();
         }
     }
 }

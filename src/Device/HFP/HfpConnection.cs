@@ -90,17 +90,14 @@ namespace Addin.Bluetooth.Device.HFP
 
         private async Task ReadAsync()
         {
-            var buffer = new byte[1024];
-            var rest = string.Empty;
+            var reader = new StreamReader(_client.GetStream(), Encoding.ASCII);
             try
             {
-                for (int count; (count = await _client.GetStream().ReadAsync(buffer, 0, buffer.Length)) > 0;)
+                for (string line; (line = await reader.ReadLineAsync()) != null;)
                 {
-                    Received?.Invoke(this, new DataEventArgs { Buffer = buffer.Take(count).ToArray(), Encoding = Encoding.ASCII });
-                    var lines = (rest + Encoding.ASCII.GetString(buffer, 0, count)).Split('\r', '\n');
-                    rest = lines.Last();
-                    foreach (var line in lines.Take(lines.Length - 1).Where(l => l.Length > 0))
-                        await _lines.EnqueueAsync(line);
+                    if (line.Length == 0) continue;
+                    Received?.Invoke(this, new DataEventArgs { Buffer = Encoding.ASCII.GetBytes(line + "\r\n"), Encoding = Encoding.ASCII });
+                    await _lines.EnqueueAsync(line);
                 }
             }
             finally
