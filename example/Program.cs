@@ -29,7 +29,7 @@ namespace Example
 
         public static async Task Main(string[] args)
         {
-            // Awaits stay off the dialog's thread, which pumps nothing once the dialog is closed.
+            // Awaits must not return to the config dialog's thread, which pumps nothing once closed.
             WindowsFormsSynchronizationContext.AutoInstall = false;
             Trace.Listeners.Add(new TextWriterTraceListener("host.log"));
             Trace.AutoFlush = true;
@@ -51,7 +51,7 @@ namespace Example
             await session.Addin.Unload();
         }
 
-        public async Task<string> RunAsync(params string[] words)
+        public async Task<string> RunAsync(string[] words)
         {
             var device = Host.Devices.FirstOrDefault();
             var feature = (TelephonyFeature<BluetoothDevice>)device?.GetFeature(FeatureType.Telephony);
@@ -79,7 +79,7 @@ namespace Example
                     break;
                 case "dtmf":
                     await feature.SendDigits(call, arg);
-                    return "the phone has had the tones " + Phone.Tones;
+                    return "tones: " + Phone.Tones;
                 case "owner":
                     return "owner: " + device?.OwnerContactExt;
                 case "ring":
@@ -94,8 +94,7 @@ namespace Example
                 case "config":
                     var control = (ConfigControl)Addin.CreateConfigControl();
                     control.LoadConfig(Cfg);
-                    control.Dock = DockStyle.Fill;
-                    using (var form = new Form { Text = "Bluetooth", Height = 150 })
+                    using (var form = new Form { Text = "Bluetooth" })
                     {
                         form.Controls.Add(control);
                         form.Controls.Add(new Button { Text = "OK", Dock = DockStyle.Bottom, DialogResult = DialogResult.OK });

@@ -26,12 +26,7 @@ namespace Addin.Bluetooth
 
         public async Task<string> SaveConfig()
         {
-            var cfg = new BluetoothAddin.Configuration
-            {
-                Enabled = _enabled.Checked,
-                DeviceName = _deviceName.Text
-            }.Save();
-
+            var cfg = new BluetoothAddin.Configuration { Enabled = _enabled.Checked, DeviceName = _deviceName.Text }.Save();
             await _addin.Load(cfg);
             return cfg;
         }

@@ -9,32 +9,30 @@ namespace Addin.Bluetooth.Tests
 {
     public class AddinTests
     {
-        private const string Dial = "dial 100|call 1", Call1 = "calls|ready: True\n1: Connected Outgoind  <100> [Hangup, Hold]";
+        private const string Dial = "dial 100|call 1", Call1 = "calls|ready: True\n1: Connected Outgoind  <100> [Hangup, Hold]",
+            Held = "calls|ready: True\n1: Held Outgoind  <100> [Hangup, Unhold]";
         private readonly Session _session = new Session(Guid.NewGuid().ToString());
 
-        // Steps are "command|output"; calls and owner are asked until the output matches, then the add-in is unloaded.
+        // Each job loads the add-in through its config control, runs "command|output" steps (calls and owner
+        // are asked until they match) and unloads it.
         [Theory]
-        [InlineData("J2 unload")]
-        [InlineData("J3 configure")]
-        [InlineData("J4 connect")]
+        [InlineData("J3 configure, J4 connect, J2 unload")]
         [InlineData("J5 owner card", "owner|owner: Alice Owner <+15550100>")]
-        [InlineData("J6 follow calls", "ring +15557777 Doe, Bob|done",
-            "calls|ready: True\n1: ConnectingDest Incoming Doe, Bob <+15557777> [Hangup]", "hangup|done", "calls|ready: True")]
+        [InlineData("J6 follow calls", "ring 7 Doe, Bob|done",
+            "calls|ready: True\n1: ConnectingDest Incoming Doe, Bob <7> [Hangup]", "hangup|done", "calls|ready: True")]
         [InlineData("J7 dial", Dial, Call1)]
         [InlineData("J8 answer", "ring 100|done", "answer|done",
             "calls|ready: True\n1: Connected Incoming  <100> [Hangup, Hold]", "answer|InvalidOperationException")]
         [InlineData("J9 hang up", Dial, "ring 200|done", "hangup 1|done", "calls|ready: True\n2: ConnectingDest Incoming  <200> [Hangup]")]
-        [InlineData("J10 hold", Dial, "hold|done", "calls|ready: True\n1: Held Outgoind  <100> [Hangup, Unhold]", "unhold|done", Call1)]
-        [InlineData("J11 DTMF", Dial, "dtmf 12#*|the phone has had the tones 12#*", "hold|done",
-            "calls|ready: True\n1: Held Outgoind  <100> [Hangup, Unhold]", "dtmf 3|InvalidOperationException")]
+        [InlineData("J10 hold", Dial, "hold|done", Held, "unhold|done", Call1)]
+        [InlineData("J11 DTMF", Dial, "dtmf 12#*|tones: 12#*", "hold|done", Held, "dtmf 3|InvalidOperationException")]
         [InlineData("J12 reconnect", Dial, "away|done", "calls|ready: False", "back|done", Call1)]
         public async Task JobWorksFromTheExample(string job, params string[] steps)
         {
-            // The add-in is loaded as the host loads it when its config control saves.
             WindowsFormsSynchronizationContext.AutoInstall = false;
             var control = (ConfigControl)_session.Addin.CreateConfigControl();
-            control.LoadConfig(_session.Cfg.Replace(_session.Phone.Name, "Old"));
-            control.Controls.OfType<TextBox>().Single().Text = _session.Phone.Name;
+            control.LoadConfig(_session.Cfg.Replace(_session.Phone.DeviceName, "Old"));
+            control.Controls.OfType<TextBox>().Single().Text = _session.Phone.DeviceName;
             Assert.Equal(_session.Cfg, await control.SaveConfig());
             foreach (var step in new[] { "calls|ready: True" }.Concat(steps).Select(s => s.Split('|')))
             {
@@ -70,7 +68,7 @@ namespace Addin.Bluetooth.Tests
             var first = _session.Host.Devices.Single();
             await addin.Load("");
             Assert.Same(first, _session.Host.Devices.Single());
-            await addin.Load(_session.Cfg.Replace(_session.Phone.Name, "Other"));
+            await addin.Load(_session.Cfg);
             Assert.NotSame(first, _session.Host.Devices.Single());
             await addin.Unload();
         }

@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading.Tasks;
 using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
+using InTheHand.Net.Sockets;
 using Stubs.Radio;
 
 namespace InTheHand.Net
@@ -39,14 +40,11 @@ namespace InTheHand.Net.Sockets
     {
         private TcpClient _link;
 
-        public BluetoothDeviceInfo[] DiscoverDevices()
-        {
-            return SimulatedPhone.InRange().Select(p => new BluetoothDeviceInfo { DeviceAddress = p.Address, DeviceName = p.Name }).ToArray();
-        }
+        public BluetoothDeviceInfo[] DiscoverDevices() => SimulatedPhone.InRange();
 
         public void Connect(BluetoothAddress address, Guid service)
         {
-            var phone = SimulatedPhone.InRange().FirstOrDefault(p => p.Address == address)
+            var phone = SimulatedPhone.InRange().FirstOrDefault(p => p.DeviceAddress == address)
                 ?? throw new SocketException((int)SocketError.HostUnreachable);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -64,27 +62,25 @@ namespace InTheHand.Net.Sockets
 
 namespace Stubs.Radio
 {
-    public class SimulatedPhone
+    public class SimulatedPhone : BluetoothDeviceInfo
     {
         private static readonly List<SimulatedPhone> Phones = new List<SimulatedPhone>();
 
         private readonly byte[] _ownerCard;
         private readonly List<TcpClient> _links = new List<TcpClient>();
         private readonly List<PhoneCall> _calls = new List<PhoneCall>();
-        private readonly StringBuilder _tones = new StringBuilder();
         private int _nextIndex = 1;
         private volatile bool _inRange = true;
 
         public SimulatedPhone(string name, string ownerCard)
         {
-            Name = name;
+            DeviceName = name;
+            DeviceAddress = new BluetoothAddress();
             _ownerCard = Encoding.UTF8.GetBytes(ownerCard);
             lock (Phones) Phones.Add(this);
         }
 
-        public string Name { get; }
-        public BluetoothAddress Address { get; } = new BluetoothAddress();
-        public string Tones => _tones.ToString();
+        public string Tones { get; private set; } = "";
 
         internal static SimulatedPhone[] InRange()
         {
@@ -130,10 +126,9 @@ namespace Stubs.Radio
             {
                 var active = _calls.FirstOrDefault(c => c.Status == 0);
                 var incoming = _calls.FirstOrDefault(c => c.Status == 4);
-                var reply = "";
                 if (command == "AT+CLCC")
-                    reply += string.Concat(_calls.Select(c => $"\r\n+CLCC: {c.Index},{(c.Outgoing ? 0 : 1)},{c.Status},0,0,\"{c.Number}\",129{(c.Name == null ? "" : $",\"{c.Name}\"")}\r\n"));
-                else if (command.StartsWith("ATD") && command.EndsWith(";"))
+                    return string.Concat(_calls.Select(c => $"\r\n+CLCC: {c.Index},{(c.Outgoing ? 0 : 1)},{c.Status},0,0,\"{c.Number}\",129{(c.Name == null ? "" : $",\"{c.Name}\"")}\r\n")) + "\r\nOK\r\n";
+                if (command.StartsWith("ATD") && command.EndsWith(";"))
                     _calls.Add(new PhoneCall { Index = _nextIndex++, Outgoing = true, Number = command.Substring(3, command.Length - 4) });
                 else if (command == "ATA" && incoming != null)
                     incoming.Status = 0;
@@ -142,10 +137,10 @@ namespace Stubs.Radio
                 else if (command == "AT+CHLD=2")
                     _calls.Where(c => c.Status <= 1).ToList().ForEach(c => c.Status = 1 - c.Status);
                 else if (command.StartsWith("AT+VTS=") && active != null)
-                    _tones.Append(command.Substring(7));
+                    Tones += command.Substring(7);
                 else if (!command.StartsWith("AT+BRSF=") && !command.StartsWith("AT+CIND") && !command.StartsWith("AT+CMER="))
-                    return reply + "\r\nERROR\r\n";
-                return reply + "\r\nOK\r\n";
+                    return "\r\nERROR\r\n";
+                return "\r\nOK\r\n";
             }
         }
 
@@ -161,8 +156,7 @@ namespace Stubs.Radio
                 var reply = Frame(0xA0, opcode == 0x80 ? new byte[] { 0x10, 0, 0x10, 0, 0xCB, 0, 0, 0, 1 } : new byte[0]);
                 if (opcode == 0x83)
                 {
-                    // A GET whose Name header, after the ConnectionId, is the owner card gets it in parts of
-                    // 64 bytes; any other card is Not Found.
+                    // The owner card, named after the ConnectionId, goes in parts of 64 bytes; others are Not Found.
                     if (packet.Length > 8 && packet[5] == 0x01)
                         body = Encoding.BigEndianUnicode.GetString(packet, 8, (packet[6] << 8 | packet[7]) - 5) == "telecom/pb/0.vcf" ? _ownerCard : new byte[0];
                     var part = body.Take(64).ToArray();

@@ -85,10 +85,8 @@ namespace UC.Common.Logging
 
     public static class DataLogger
     {
-        public static void Log(string source, DataDirection direction, byte[] data, Encoding encoding)
-        {
+        public static void Log(string source, DataDirection direction, byte[] data, Encoding encoding) =>
             Logger.Trace($"{source} {direction}: {encoding.GetString(data).Trim()}");
-        }
     }
 }
 
@@ -279,7 +277,7 @@ namespace UC.Common.Device.Features
         // A feature that loses its device has no calls left.
         public HookState HookState
         {
-            get { return _hookState; }
+            get => _hookState;
             set
             {
                 _hookState = value;

@@ -12,7 +12,7 @@ namespace Thought.vCards
             for (var line = input.ReadLine(); line != null; line = input.ReadLine())
             {
                 var colon = line.IndexOf(':');
-                if (colon < 1 && line.Trim().Length > 0) throw new FormatException("Not a vCard line: " + line);
+                if (colon < 1 && line.Trim().Length > 0) throw new FormatException(line);
 
                 var name = line.Split(':', ';')[0].ToUpperInvariant();
                 if (name == "FN") FormattedName = line.Substring(colon + 1);

@@ -38,11 +38,9 @@ namespace Addin.Bluetooth.Device.HFP
         public async Task EstablishAsync()
         {
             _ = ReadAsync();
-            // Hands-free features: three-way calling, caller id, enhanced call status.
-            await SendAsync("AT+BRSF=38");
-            await SendAsync("AT+CIND=?");
-            await SendAsync("AT+CIND?");
-            await SendAsync("AT+CMER=3,0,0,1");
+            // Service-level setup; the features are three-way calling, caller id and call status.
+            foreach (var command in new[] { "AT+BRSF=38", "AT+CIND=?", "AT+CIND?", "AT+CMER=3,0,0,1" })
+                await SendAsync(command);
         }
 
         public Task DialAsync(string number) => SendAsync($"ATD{number};");
@@ -59,33 +57,29 @@ namespace Addin.Bluetooth.Device.HFP
             Sent?.Invoke(this, new DataEventArgs { Buffer = data, Encoding = Encoding.ASCII });
             await _client.GetStream().WriteAsync(data, 0, data.Length);
 
-            // Only this command's own result lines are kept: RING, +CIEV and other unsolicited lines are skipped.
-            var prefix = command.StartsWith("AT+") ? command.Substring(2).Split('=', '?')[0] + ":" : null;
+            // Unsolicited lines, such as RING or +CIEV, are skipped.
+            var prefix = command.StartsWith("AT+") ? command.Substring(2).Split('=', '?')[0] + ":" : "\r";
             var lines = new List<string>();
-            using (var timeout = new CancellationTokenSource(5000))
+            try
             {
-                while (true)
+                using (var timeout = new CancellationTokenSource(5000))
                 {
-                    string line;
-                    try
+                    while (await _lines.OutputAvailableAsync(timeout.Token))
                     {
-                        line = await _lines.DequeueAsync(timeout.Token);
+                        var line = await _lines.DequeueAsync();
+                        if (line == "OK") return lines;
+                        if (line == "ERROR" || line.StartsWith("+CME ERROR"))
+                            throw new InvalidOperationException($"The phone refused {command}: {line}");
+                        if (line.StartsWith(prefix)) lines.Add(line);
                     }
-                    catch (OperationCanceledException)
-                    {
-                        throw new TimeoutException($"The phone did not answer {command}");
-                    }
-                    catch (InvalidOperationException)
-                    {
-                        throw new IOException("The link to the phone is closed");
-                    }
-
-                    if (line == "OK") return lines;
-                    if (line == "ERROR" || line.StartsWith("+CME ERROR"))
-                        throw new InvalidOperationException($"The phone refused {command}: {line}");
-                    if (line.StartsWith(prefix ?? "\r")) lines.Add(line);
                 }
             }
+            catch (OperationCanceledException)
+            {
+                throw new TimeoutException($"The phone did not answer {command}");
+            }
+
+            throw new IOException("The link to the phone is closed");
         }
 
         private async Task ReadAsync()

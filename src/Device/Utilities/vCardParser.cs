@@ -14,7 +14,7 @@ namespace Addin.Bluetooth.Device.Utilities
 
         public IEnumerable<Tuple<string, vCard>> GetVCards()
         {
-            foreach (Match match in Regex.Matches(_data, "BEGIN:VCARD.*?END:VCARD", RegexOptions.Singleline | RegexOptions.IgnoreCase))
+            foreach (Match match in Regex.Matches(_data, "(?is)BEGIN:VCARD.*?END:VCARD"))
             {
                 vCard card;
                 try
