@@ -29,7 +29,7 @@ namespace Example
 
         public static async Task Main(string[] args)
         {
-            // Awaits must not return to the config dialog's thread, which pumps nothing once closed.
+            // Awaits must not return to the closed config dialog's thread.
             WindowsFormsSynchronizationContext.AutoInstall = false;
             Trace.Listeners.Add(new TextWriterTraceListener("host.log"));
             Trace.AutoFlush = true;
@@ -78,7 +78,7 @@ namespace Example
                     await feature.Unhold(call);
                     break;
                 case "dtmf":
-                    await feature.SendDigits(call, arg);
+                    await feature.SendDigits(call ?? throw new InvalidOperationException("No call"), arg);
                     return "tones: " + Phone.Tones;
                 case "owner":
                     return "owner: " + device?.OwnerContactExt;
