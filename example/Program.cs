@@ -35,7 +35,7 @@ namespace Example
             Trace.AutoFlush = true;
             var session = new Session(args.FirstOrDefault() ?? "My Phone");
             await session.Addin.Load(session.Cfg);
-            Console.WriteLine("Ready for commands (see README.md), or quit");
+            Console.WriteLine("Commands: see README.md");
             for (var line = Console.ReadLine(); line != null && line.Trim() != "quit"; line = Console.ReadLine())
             {
                 try
@@ -94,7 +94,7 @@ namespace Example
                 case "config":
                     var control = (ConfigControl)Addin.CreateConfigControl();
                     control.LoadConfig(Cfg);
-                    using (var form = new Form { Text = "Bluetooth" })
+                    using (var form = new Form())
                     {
                         form.Controls.Add(control);
                         form.Controls.Add(new Button { Text = "OK", Dock = DockStyle.Bottom, DialogResult = DialogResult.OK });

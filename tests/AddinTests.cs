@@ -71,5 +71,13 @@ namespace Addin.Bluetooth.Tests
             Assert.NotSame(first, _session.Host.Devices.Single());
             await addin.Unload();
         }
+
+        [Fact]
+        public void ParsersKeepTheirRules()
+        {
+            var clcc = new Device.HFP.Commands.ClccCommand(new[] { "+CLCC: 2,1,5,0,0", "+CLCC: 3,0,6,0,0,\"7\",129" });
+            Assert.Equal("[2 in Waiting  ; 3 out CallHeld 7 ]", clcc.ToString());
+            Assert.Null(new Device.Utilities.vCardParser("BEGIN:VCARD\nFN Bob\nEND:VCARD").GetVCards().Single().Item2);
+        }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for 32feet.NET (InTheHand.Net), which is not served, with no radio: the devices found are
-// simulated phones (a device, not rebuilt) in range, and a link is a loopback TCP socket pair to one.
+// Stand-in for 32feet.NET (not served) with no radio: its devices are simulated phones (a device, not
+// rebuilt), each link a loopback TCP socket pair.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -104,10 +104,14 @@ namespace Stubs.Radio
         {
             lock (_links) _links.Add(link);
             var stream = link.GetStream();
-            Task.Run(() => service == BluetoothService.HandsfreeAudioGateway ? ServeHandsfree(stream) : ServePhonebook(stream));
+            Task.Run(() =>
+            {
+                if (service == BluetoothService.HandsfreeAudioGateway) ServeHandsfree(stream);
+                else ServePhonebook(stream);
+            });
         }
 
-        private Task ServeHandsfree(NetworkStream stream)
+        private void ServeHandsfree(NetworkStream stream)
         {
             var command = "";
             for (int c; (c = stream.ReadByte()) >= 0; command = c == '\r' ? "" : command + (char)c)
@@ -116,8 +120,6 @@ namespace Stubs.Radio
                 var reply = Encoding.ASCII.GetBytes(Answer(command.Trim()));
                 stream.Write(reply, 0, reply.Length);
             }
-
-            return Task.CompletedTask;
         }
 
         private string Answer(string command)
@@ -144,7 +146,7 @@ namespace Stubs.Radio
             }
         }
 
-        private Task ServePhonebook(NetworkStream stream)
+        private void ServePhonebook(NetworkStream stream)
         {
             var reader = new System.IO.BinaryReader(stream);
             var body = new byte[0];
@@ -156,7 +158,7 @@ namespace Stubs.Radio
                 var reply = Frame(0xA0, opcode == 0x80 ? new byte[] { 0x10, 0, 0x10, 0, 0xCB, 0, 0, 0, 1 } : new byte[0]);
                 if (opcode == 0x83)
                 {
-                    // The owner card, named after the ConnectionId, goes in parts of 64 bytes; others are Not Found.
+                    // The owner card goes in parts of 64 bytes; other cards are Not Found.
                     if (packet.Length > 8 && packet[5] == 0x01)
                         body = Encoding.BigEndianUnicode.GetString(packet, 8, (packet[6] << 8 | packet[7]) - 5) == "telecom/pb/0.vcf" ? _ownerCard : new byte[0];
                     var part = body.Take(64).ToArray();

@@ -274,7 +274,7 @@ namespace UC.Common.Device.Features
         public T Device { get; }
         public CallHub CallHub { get; }
 
-        // A feature that loses its device has no calls left.
+        // Calls end when the device is lost.
         public HookState HookState
         {
             get => _hookState;

@@ -1,4 +1,4 @@
-// Stand-in for Thought.vCards, which is not served: reads the formatted name (FN) and the phone numbers (TEL).
+// Stand-in for Thought.vCards (not served): reads FN and TEL.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -38,7 +38,7 @@ namespace Addin.Bluetooth.Device.HFP
         public async Task EstablishAsync()
         {
             _ = ReadAsync();
-            // Service-level setup; the features are three-way calling, caller id and call status.
+            // Service-level setup; 38: three-way calling, caller id, call status.
             foreach (var command in new[] { "AT+BRSF=38", "AT+CIND=?", "AT+CIND?", "AT+CMER=3,0,0,1" })
                 await SendAsync(command);
         }

@@ -30,7 +30,7 @@ namespace Addin.Bluetooth.Device.Obex
             var connection = new PbapConnection(
                 HFP.HfpConnection.ConnectByDeviceName(deviceName, BluetoothService.PhonebookAccessPse));
 
-            // CONNECT (OBEX 1.0, 4 KB packets) to the PBAP Target; its ConnectionId goes with each request.
+            // CONNECT to the PBAP Target; its ConnectionId goes with each request.
             var response = connection.Request(0x80, new byte[] { 0x10, 0x00, 0x10, 0x00 }.Concat(Frame(0x46, PbapTarget)));
             connection._connectionId = Headers(response, 7).FirstOrDefault(h => h[0] == 0xCB)
                 ?? throw new IOException($"The phone refused PBAP: 0x{response[0]:X2}");
@@ -44,7 +44,6 @@ namespace Addin.Bluetooth.Device.Obex
                 var cards = "";
                 foreach (var card in new[] { "telecom/pb/0.vcf", "SIM1/telecom/pb/0.vcf" })
                 {
-                    // GET with Name and Type; Body and End-of-Body carry the card.
                     var body = new List<byte>();
                     var request = _connectionId
                         .Concat(Frame(0x01, Encoding.BigEndianUnicode.GetBytes(card + "\0")))
@@ -72,7 +71,7 @@ namespace Addin.Bluetooth.Device.Obex
             return Frame(_reader.ReadByte(), _reader.ReadBytes((_reader.ReadByte() << 8 | _reader.ReadByte()) - 3));
         }
 
-        // A packet, like a text or bytes header, is its code, its length in two bytes, and its data.
+        // A packet, like a text or bytes header: code, two-byte length, data.
         private static byte[] Frame(byte code, IEnumerable<byte> data)
         {
             var bytes = data.ToArray();
@@ -81,7 +80,7 @@ namespace Addin.Bluetooth.Device.Obex
 
         private static IEnumerable<byte[]> Headers(byte[] packet, int offset)
         {
-            // An id's high bits tell: text or bytes with a length, one byte, or four bytes.
+            // An id's high bits: text or bytes with a length, one byte, or four bytes.
             for (int i = offset, size; i < packet.Length; i += size)
             {
                 size = packet[i] >= 0xC0 ? 5 : packet[i] >= 0x80 ? 2 : packet[i + 1] << 8 | packet[i + 2];
