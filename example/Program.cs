@@ -1,4 +1,4 @@
-// The host's part: a simulated phone in range, the add-in loaded for it, and typed commands.
+// The host's part: a simulated phone, the add-in loaded for it, typed commands.
 using System;
 using System.Diagnostics;
 using System.Linq;

@@ -13,7 +13,7 @@ namespace Addin.Bluetooth.Tests
             Held = "calls|ready: True\n1: Held Outgoind  <100> [Hangup, Unhold]";
         private readonly Session _session = new Session(Guid.NewGuid().ToString());
 
-        // Load through the config control, run "command|output" steps (calls and owner until they match), unload.
+        // Load through the config control, run "command|output" steps (calls, owner: until they match), unload.
         [Theory]
         [InlineData("J3 configure, J4 connect, J2 unload")]
         [InlineData("J5 owner card", "owner|owner: Alice Owner <+15550100>")]

@@ -287,7 +287,16 @@ namespace Addin.Bluetooth.Device
 
                 // The connection is stored only after it is established, so a failed attempt
                 // leaves _connection null and the next pass tries again.
-                await conn.EstablishAsync();
+                try
+                {
+                    await conn.EstablishAsync();
+                }
+                catch
+                {
+                    conn.Dispose();
+                    throw;
+                }
+
                 Logger.Debug("Connection established!");
 
                 _connection = conn;
@@ -372,6 +381,7 @@ namespace Addin.Bluetooth.Device
                     _telephonyFeature.CallHub.ClearCalls();
 
                 Logger.Trace($"Current calls: {clccAnswer}");
+                so.ExceptionCount = 0;
             }
             catch (Exception ex)
             {

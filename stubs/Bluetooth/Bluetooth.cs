@@ -1,5 +1,4 @@
-// Stand-in for 32feet.NET (not served) with no radio: its devices are simulated phones (a device, not
-// rebuilt), each link a loopback TCP socket pair.
+// Stand-in for 32feet.NET (not served), no radio: its devices are simulated phones over loopback TCP.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -140,7 +139,7 @@ namespace Stubs.Radio
                     _calls.Where(c => c.Status <= 1).ToList().ForEach(c => c.Status = 1 - c.Status);
                 else if (command.StartsWith("AT+VTS=") && active != null)
                     Tones += command.Substring(7);
-                else if (!command.StartsWith("AT+BRSF=") && !command.StartsWith("AT+CIND") && !command.StartsWith("AT+CMER="))
+                else if (!new[] { "AT+BRSF=", "AT+CIND", "AT+CMER=" }.Any(command.StartsWith))
                     return "\r\nERROR\r\n";
                 return "\r\nOK\r\n";
             }
@@ -158,7 +157,7 @@ namespace Stubs.Radio
                 var reply = Frame(0xA0, opcode == 0x80 ? new byte[] { 0x10, 0, 0x10, 0, 0xCB, 0, 0, 0, 1 } : new byte[0]);
                 if (opcode == 0x83)
                 {
-                    // The owner card goes in parts of 64 bytes; other cards are Not Found.
+                    // The owner card in 64-byte parts; other cards: Not Found.
                     if (packet.Length > 8 && packet[5] == 0x01)
                         body = Encoding.BigEndianUnicode.GetString(packet, 8, (packet[6] << 8 | packet[7]) - 5) == "telecom/pb/0.vcf" ? _ownerCard : new byte[0];
                     var part = body.Take(64).ToArray();

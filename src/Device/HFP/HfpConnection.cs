@@ -30,7 +30,7 @@ namespace Addin.Bluetooth.Device.HFP
         {
             var client = new BluetoothClient();
             var device = client.DiscoverDevices().FirstOrDefault(d => d.DeviceName == deviceName)
-                ?? throw new IOException($"Bluetooth device '{deviceName}' was not found");
+                ?? throw new IOException("Bluetooth device not found: " + deviceName);
             client.Connect(device.DeviceAddress, service);
             return client;
         }
@@ -54,7 +54,7 @@ namespace Addin.Bluetooth.Device.HFP
         private async Task<List<string>> SendAsync(string command)
         {
             var data = Encoding.ASCII.GetBytes(command + "\r");
-            Sent?.Invoke(this, new DataEventArgs { Buffer = data, Encoding = Encoding.ASCII });
+            Sent?.Invoke(this, new DataEventArgs { Buffer = data });
             await _client.GetStream().WriteAsync(data, 0, data.Length);
 
             // Unsolicited lines, such as RING or +CIEV, are skipped.
@@ -90,7 +90,7 @@ namespace Addin.Bluetooth.Device.HFP
                 for (string line; (line = await reader.ReadLineAsync()) != null;)
                 {
                     if (line.Length == 0) continue;
-                    Received?.Invoke(this, new DataEventArgs { Buffer = Encoding.ASCII.GetBytes(line + "\r\n"), Encoding = Encoding.ASCII });
+                    Received?.Invoke(this, new DataEventArgs { Buffer = Encoding.ASCII.GetBytes(line) });
                     await _lines.EnqueueAsync(line);
                 }
             }
