@@ -274,7 +274,6 @@ namespace UC.Common.Device.Features
         public T Device { get; }
         public CallHub CallHub { get; }
 
-        // Calls end when the device is lost.
         public HookState HookState
         {
             get => _hookState;
@@ -328,10 +327,9 @@ namespace UC.Common.Device.Features
         public CallState CallState => Info.State;
 
         public virtual CallAction Actions =>
-            CallState == CallState.ConnectingDest ? CallAction.Answer | CallAction.Drop | CallAction.Hangup
-            : CallState == CallState.Connected ? CallAction.Hangup | CallAction.Hold | CallAction.StopDtmf
+            CallState == CallState.Connected ? CallAction.Hangup | CallAction.Hold | CallAction.StopDtmf
             : CallState == CallState.Held ? CallAction.Hangup | CallAction.Unhold
-            : CallAction.Drop | CallAction.Hangup;
+            : CallAction.Answer | CallAction.Drop | CallAction.Hangup;
     }
 
     public class CallHub

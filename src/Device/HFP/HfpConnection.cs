@@ -29,9 +29,18 @@ namespace Addin.Bluetooth.Device.HFP
         internal static BluetoothClient ConnectByDeviceName(string deviceName, Guid service)
         {
             var client = new BluetoothClient();
-            var device = client.DiscoverDevices().FirstOrDefault(d => d.DeviceName == deviceName)
-                ?? throw new IOException("Bluetooth device not found: " + deviceName);
-            client.Connect(device.DeviceAddress, service);
+            try
+            {
+                var device = client.DiscoverDevices().FirstOrDefault(d => d.DeviceName == deviceName)
+                    ?? throw new IOException("Bluetooth device not found: " + deviceName);
+                client.Connect(device.DeviceAddress, service);
+            }
+            catch
+            {
+                client.Dispose();
+                throw;
+            }
+
             return client;
         }
 
@@ -57,7 +66,7 @@ namespace Addin.Bluetooth.Device.HFP
             Sent?.Invoke(this, new DataEventArgs { Buffer = data });
             await _client.GetStream().WriteAsync(data, 0, data.Length);
 
-            // Unsolicited lines, such as RING or +CIEV, are skipped.
+            // Unsolicited lines (RING, +CIEV) are skipped.
             var prefix = command.StartsWith("AT+") ? command.Substring(2).Split('=', '?')[0] + ":" : "\r";
             var lines = new List<string>();
             try

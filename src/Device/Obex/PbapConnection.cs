@@ -80,7 +80,7 @@ namespace Addin.Bluetooth.Device.Obex
 
         private static IEnumerable<byte[]> Headers(byte[] packet, int offset)
         {
-            // An id's high bits: text or bytes with a length, one byte, or four bytes.
+            // By an id's high bits: a length follows, or 1 or 4 bytes.
             for (int i = offset, size; i < packet.Length; i += size)
             {
                 size = packet[i] >= 0xC0 ? 5 : packet[i] >= 0x80 ? 2 : packet[i + 1] << 8 | packet[i + 2];
