@@ -15,17 +15,17 @@ namespace Addin.Bluetooth.Tests
 
         // Load through the config control, run "command|output" steps (calls, owner: until they match), unload.
         [Theory]
-        [InlineData("J3 configure, J4 connect, J2 unload")]
-        [InlineData("J5 owner card", "owner|owner: Alice Owner <+15550100>")]
-        [InlineData("J6 follow calls", "ring 7 Doe, Bob|done",
+        [InlineData("configure, connect, unload")]
+        [InlineData("owner card", "owner|owner: Alice Owner <+15550100>")]
+        [InlineData("follow calls", "ring 7 Doe, Bob|done",
             "calls|ready: True\n1: ConnectingDest Incoming Doe, Bob <7> [Hangup]", "hangup|done", "calls|ready: True")]
-        [InlineData("J7 dial", Dial, Call1)]
-        [InlineData("J8 answer", "ring 100|done", "answer|done",
+        [InlineData("dial", Dial, Call1)]
+        [InlineData("answer", "ring 100|done", "answer|done",
             "calls|ready: True\n1: Connected Incoming  <100> [Hangup, Hold]", "answer|InvalidOperationException")]
-        [InlineData("J9 hang up", Dial, "ring 200|done", "hangup 1|done", "calls|ready: True\n2: ConnectingDest Incoming  <200> [Hangup]")]
-        [InlineData("J10 hold", Dial, "hold|done", Held, "unhold|done", Call1)]
-        [InlineData("J11 DTMF", Dial, "dtmf 12#*|tones: 12#*", "hold|done", Held, "dtmf 3|InvalidOperationException")]
-        [InlineData("J12 reconnect", Dial, "away|done", "calls|ready: False", "back|done", Call1)]
+        [InlineData("hang up", Dial, "ring 200|done", "hangup 1|done", "calls|ready: True\n2: ConnectingDest Incoming  <200> [Hangup]")]
+        [InlineData("hold", Dial, "hold|done", Held, "unhold|done", Call1)]
+        [InlineData("DTMF", Dial, "dtmf 12#*|tones: 12#*", "hold|done", Held, "dtmf 3|InvalidOperationException")]
+        [InlineData("reconnect", Dial, "away|done", "calls|ready: False", "back|done", Call1)]
         public async Task JobWorksFromTheExample(string job, params string[] steps)
         {
             WindowsFormsSynchronizationContext.AutoInstall = false;
