@@ -10,7 +10,7 @@ using Newtonsoft.Json;
 
 namespace Addin.Bluetooth
 {
-    [AddinDescriptionAttribute("BluetoothAddin", Description = AddinDescription)]
+    [AddinDescription("BluetoothAddin", Description = AddinDescription)]
     public class BluetoothAddin : AddinBase
     {
         #region Private Members

@@ -133,7 +133,6 @@ namespace Addin.Bluetooth.Device
                     return CallHub.Calls
                         .OfType<BluetoothCall>()
                         .Where(call => call.ClccEntry.Number.Equals(dst.DialString))
-                        .Cast<Call>()
                         .FirstOrDefault();
                 }
             }
@@ -262,9 +261,7 @@ namespace Addin.Bluetooth.Device
 
             // The device name is captured once at load; later changes to DeviceName do not reach
             // the keep-alive loop.
-            var device = new StateObject(DeviceName);
-
-            return Task.FromResult<object>(device);
+            return Task.FromResult<object>(new StateObject(DeviceName));
         }
 
 
@@ -368,7 +365,7 @@ namespace Addin.Bluetooth.Device
                 {
                     if (_connection != null)
                     {
-                        Logger.Trace($"Getting current calls from the device");
+                        Logger.Trace("Getting current calls from the device");
                         clccAnswer = await _connection.GetCurrentCallsAsync();
                     }
                 }
@@ -390,7 +387,7 @@ namespace Addin.Bluetooth.Device
                     // The post-increment logs the count before this timeout is added; the fifth
                     // consecutive timeout reaches 5 and falls through to drop the connection. Any
                     // other exception type skips the count and drops at once.
-                    Logger.Trace($"No data returned ({so.ExceptionCount++} out of {5})");
+                    Logger.Trace($"No data returned ({so.ExceptionCount++} out of 5)");
 
                     //Переподключение при exceptionCount раз
                     if (so.ExceptionCount < 5)
