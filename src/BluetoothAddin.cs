@@ -37,25 +37,25 @@ namespace Addin.Bluetooth
                 return;
             }
 
-            var c = Configuration.Load(cfg);
+            var config = Configuration.Load(cfg);
 
             // Any device from an earlier load is removed and unloaded first, so reloading with new
             // settings never leaves two devices registered with the host.
             await UnloadDevice();
 
-            if (c.Enabled)
+            if (config.Enabled)
             {
                 Analyst.Current.TrackEvent("Addin.Bluetooth");
                 _device = new Device.BluetoothDevice()
                 {
-                    DeviceName = c.DeviceName
+                    DeviceName = config.DeviceName
                 };
 
                 // The device is loaded before it is added to the host; if loading throws, the host
                 // never receives it and the exception propagates out of Load.
                 await _device.Load(new DeviceLoadInfo
                 {
-                    Id = "Bluetooth: " + c.DeviceName,
+                    Id = "Bluetooth: " + config.DeviceName,
                     DeviceType = DeviceType.BluetoothHandsfree,
                     DeviceClass = DeviceClass.P2P | DeviceClass.Telephony
                 });

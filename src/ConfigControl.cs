@@ -19,9 +19,9 @@ namespace Addin.Bluetooth
 
         public void LoadConfig(string cfg)
         {
-            var c = cfg.IsNullOrEmpty() ? new BluetoothAddin.Configuration() : BluetoothAddin.Configuration.Load(cfg);
-            _enabled.Checked = c.Enabled;
-            _deviceName.Text = c.DeviceName;
+            var config = cfg.IsNullOrEmpty() ? new BluetoothAddin.Configuration() : BluetoothAddin.Configuration.Load(cfg);
+            _enabled.Checked = config.Enabled;
+            _deviceName.Text = config.DeviceName;
         }
 
         public async Task<string> SaveConfig()

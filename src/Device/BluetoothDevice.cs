@@ -63,7 +63,7 @@ namespace Addin.Bluetooth.Device
 
         private class BluetoothTelephonyFeature : TelephonyFeature<BluetoothDevice>
         {
-            public BluetoothTelephonyFeature(BluetoothDevice p) : base(p)
+            public BluetoothTelephonyFeature(BluetoothDevice device) : base(device)
             {
             }
 
@@ -232,9 +232,9 @@ namespace Addin.Bluetooth.Device
 
         protected async Task UpdateOwnerContactAsync(string deviceName)
         {
-            using (var c = PbapConnection.CreateByDeviceName(deviceName))
+            using (var connection = PbapConnection.CreateByDeviceName(deviceName))
             {
-                var data = await c.GetAllOwnerVCardsAsync();
+                var data = await connection.GetAllOwnerVCardsAsync();
 
                 var parser = new vCardParser(data);
 
@@ -337,24 +337,24 @@ namespace Addin.Bluetooth.Device
 
         protected override async Task KeepAliveProc(KeepAliveState arg)
         {
-            var so = (StateObject)arg.InitialState;
+            var state = (StateObject)arg.InitialState;
             // The next poll runs 1500 ms later, and this is also the step between timeout retries,
             // so five timeouts span at least about 7.5 s of waits.
             arg.NextIterationDelay = 1500;
 
             try
             {
-                await CreateConnectionIfNeeded(so.DeviceName);
+                await CreateConnectionIfNeeded(state.DeviceName);
 
                 // The owner card is read only on the first pass; a failure there goes to the
                 // handler below like any other exception.
                 if (arg.IsFirstTime)
                 {
-                    Logger.Trace("First time. Trying to collect the owner vCard from " + so.DeviceName);
+                    Logger.Trace("First time. Trying to collect the owner vCard from " + state.DeviceName);
 
-                    await UpdateOwnerContactAsync(so.DeviceName);
+                    await UpdateOwnerContactAsync(state.DeviceName);
 
-                    Logger.Trace("Owner vCard collected from " + so.DeviceName);
+                    Logger.Trace("Owner vCard collected from " + state.DeviceName);
                 }
                 
                 // Отправка ответа keep-alive
@@ -378,7 +378,7 @@ namespace Addin.Bluetooth.Device
                     _telephonyFeature.CallHub.ClearCalls();
 
                 Logger.Trace($"Current calls: {clccAnswer}");
-                so.ExceptionCount = 0;
+                state.ExceptionCount = 0;
             }
             catch (Exception ex)
             {
@@ -387,17 +387,17 @@ namespace Addin.Bluetooth.Device
                     // The post-increment logs the count before this timeout is added; the fifth
                     // consecutive timeout reaches 5 and falls through to drop the connection. Any
                     // other exception type skips the count and drops at once.
-                    Logger.Trace($"No data returned ({so.ExceptionCount++} out of 5)");
+                    Logger.Trace($"No data returned ({state.ExceptionCount++} out of 5)");
 
                     //Переподключение при exceptionCount раз
-                    if (so.ExceptionCount < 5)
+                    if (state.ExceptionCount < 5)
                         return;
                 }
 
                 _telephonyFeature.HookState = HookState.Disconnected;
                 // Reset so a fresh connection gets five timeouts again; the StateObject outlives
                 // each dropped connection.
-                so.ExceptionCount = 0;
+                state.ExceptionCount = 0;
                 await DropConnection();
 
                 // Rethrowing after the drop leaves the next iteration to reconnect through
